@@ -1,0 +1,10 @@
+/*
+ * Fetches the raw text of a revocation feed from a URI asynchronously, and the fetch can be
+ * cancelled.
+ */
+namespace QuaneVo.Core.Licensing;
+
+public interface IRevocationFeedClient
+{
+    Task<string> FetchRawFeedAsync(Uri feedUri, CancellationToken cancellationToken = default);
+}
