@@ -72,13 +72,13 @@ public sealed class DspEnumDisplayConverter : IValueConverter, IMultiValueConver
             ChannelMode.Stereo => lang == "fr" ? "Stéréo" : (lang == "es" ? "Estéreo" : "Stereo"),
             ChannelMode.Mid => "Mid (Center)",
             ChannelMode.Side => "Side (Stereo)",
-            ChannelMode.LeftOnly => lang == "fr" ? "Gauche (L)" : (lang == "es" ? "Izquierda (L)" : "Left (L)"),
-            ChannelMode.RightOnly => lang == "fr" ? "Droite (R)" : (lang == "es" ? "Derecha (R)" : "Right (R)"),
+            ChannelMode.Left => lang == "fr" ? "Gauche (L)" : (lang == "es" ? "Izquierda (L)" : "Left (L)"),
+            ChannelMode.Right => lang == "fr" ? "Droite (R)" : (lang == "es" ? "Derecha (R)" : "Right (R)"),
 
             // Saturation Styles
-            SaturationMode.TapeAnalog => "Tape (Analog)",
-            SaturationMode.TubeWarm => "Tube (Warm)",
-            SaturationMode.Soft => "Soft Clip",
+            SaturationMode.Tape => "Tape (Analog)",
+            SaturationMode.Tube => "Tube (Warm)",
+            SaturationMode.SoftClip => "Soft Clip",
 
             // Limiter Styles
             LimiterStyle.Transparent => lang == "es" ? "Transparente" : "Transparent",
@@ -88,17 +88,17 @@ public sealed class DspEnumDisplayConverter : IValueConverter, IMultiValueConver
 
             // Codec Simulation
             CodecSimulationMode.Off => "Off",
-            CodecSimulationMode.OggVorbis160 => "Spotify 160k (Ogg)",
-            CodecSimulationMode.OggVorbis320 => "Spotify 320k (Ogg)",
-            CodecSimulationMode.Aac256 => "Apple AAC 256k",
-            CodecSimulationMode.Opus128 => "YouTube 128k (Opus)",
-            CodecSimulationMode.Mp3128 => "MP3 128 kbps",
+            CodecSimulationMode.SpotifyOgg160 => "Spotify 160k (Ogg)",
+            CodecSimulationMode.SpotifyOgg320 => "Spotify 320k (Ogg)",
+            CodecSimulationMode.AppleAac256 => "Apple AAC 256k",
+            CodecSimulationMode.YouTubeOpus128 => "YouTube 128k (Opus)",
+            CodecSimulationMode.Mp3_128 => "MP3 128 kbps",
 
             // Monitor Modes
             MonitorMode.Studio => "Studio",
             MonitorMode.MonoSum => "Mono Sum",
             MonitorMode.Smartphone => "Smartphone",
-            MonitorMode.Car => lang == "fr" ? "Voiture" : (lang == "es" ? "Coche" : "Car Stereo"),
+            MonitorMode.CarStereo => lang == "fr" ? "Voiture" : (lang == "es" ? "Coche" : "Car Stereo"),
             MonitorMode.ClubPa => "Club PA",
             MonitorMode.Ns10Studio => "NS-10 Studio",
 
@@ -107,8 +107,8 @@ public sealed class DspEnumDisplayConverter : IValueConverter, IMultiValueConver
             ExportFormat.Flac => "FLAC (Lossless)",
 
             // Bit Depths
-            BitDepth.Bit16 => "16-bit PCM (CD)",
-            BitDepth.Bit24 => "24-bit PCM (Studio)",
+            BitDepth.Pcm16 => "16-bit PCM (CD)",
+            BitDepth.Pcm24 => "24-bit PCM (Studio)",
             BitDepth.Float32 => "32-bit Float",
 
             // Dither Modes
@@ -117,9 +117,9 @@ public sealed class DspEnumDisplayConverter : IValueConverter, IMultiValueConver
             DitherMode.TpdfNoiseShaped => "TPDF Noise-Shaped",
 
             // Stem Separation Engine Modes
-            StemEngineMode.Realtime => lang == "fr" ? "Temps Réel Studio (DSP 0 ms)" : (lang == "es" ? "Tiempo Real Studio (DSP 0 ms)" : "Realtime Studio (0 ms DSP)"),
-            StemEngineMode.MdxFast => lang == "fr" ? "IA Rapide (SCNet / HTDemucs MIT)" : (lang == "es" ? "IA Rápida (SCNet / HTDemucs MIT)" : "Fast AI (SCNet / HTDemucs MIT)"),
-            StemEngineMode.RoformerStudio => lang == "fr" ? "IA Studio HD (RoFormer MIT)" : (lang == "es" ? "IA Studio HD (RoFormer MIT)" : "Studio HD AI (RoFormer MIT)"),
+            StemEngineMode.AnalyticRealtime => lang == "fr" ? "Temps Réel Studio (DSP 0 ms)" : (lang == "es" ? "Tiempo Real Studio (DSP 0 ms)" : "Realtime Studio (0 ms DSP)"),
+            StemEngineMode.NeuralFast => lang == "fr" ? "IA Rapide (SCNet / HTDemucs MIT)" : (lang == "es" ? "IA Rápida (SCNet / HTDemucs MIT)" : "Fast AI (SCNet / HTDemucs MIT)"),
+            StemEngineMode.NeuralStudioHd => lang == "fr" ? "IA Studio HD (RoFormer MIT)" : (lang == "es" ? "IA Studio HD (RoFormer MIT)" : "Studio HD AI (RoFormer MIT)"),
 
             // Numeric multipliers
             uint uintPreset => $"{uintPreset}x",

@@ -18,7 +18,6 @@ using QuaneVo.Core.Album;
 using QuaneVo.Core.Licensing;
 using QuaneVo.Core.Localization;
 using QuaneVo.Core.Models;
-using QuaneVo.Core.Services;
 
 namespace QuaneVo.App.ViewModels;
 
@@ -83,10 +82,10 @@ public sealed partial class AlbumBatchViewModel : ObservableObject
     private ExportFormat _exportFormat;
 
     [ObservableProperty]
-    private BitDepth _exportBitDepth = BitDepth.I24;
+    private BitDepth _exportBitDepth = BitDepth.Pcm24;
 
     [ObservableProperty]
-    private DitherMode _ditherMode = DitherMode.TriangularPdf;
+    private DitherMode _ditherMode = DitherMode.Tpdf;
 
     [ObservableProperty]
     private string _selectedSampleRateOption = "44100 Hz";
@@ -356,7 +355,7 @@ public sealed partial class AlbumBatchViewModel : ObservableObject
             return;
         }
         // Licensing: batch export
-        if (_tryCheckProFeature is not null && !_tryCheckProFeature(ProFeature.BatchExport))
+        if (_tryCheckProFeature is not null && !_tryCheckProFeature(ProFeature.AlbumBatchExport))
         {
             return;
         }
@@ -382,13 +381,13 @@ public sealed partial class AlbumBatchViewModel : ObservableObject
                 OutputDirectory: outputDirectory,
                 AlbumTitle: string.IsNullOrWhiteSpace(AlbumTitle) ? "Album_Master" : AlbumTitle.Trim(),
                 Artist: Artist.Trim(),
-                ReleaseYear: Year.Trim(),
+                Year: Year.Trim(),
                 BaseTargetLufs: BaseTargetLufs,
-                CeilingDbTP: CeilingDbtp,
+                CeilingDbtp: CeilingDbtp,
                 TargetSampleRate: sampleRate,
-                Format: ExportFormat,
+                ExportFormat: ExportFormat,
                 BitDepth: ExportBitDepth,
-                Dither: DitherMode);
+                DitherMode: DitherMode);
 
             // The specs are taken in queue order, so the results can be mapped back by index.
             var specs = Tracks.Select(t => t.ToSpec()).ToList();

@@ -190,7 +190,7 @@ public sealed partial class LicensingViewModel : ObservableObject
         // true with isTrialWavExport false.
         isTrialWavExport = false;
         trialExportsRemaining = 0;
-        var decision = _featureGate.Evaluate(ProFeature.ExportSingleMaster);
+        var decision = _featureGate.Evaluate(ProFeature.LosslessMasterExport);
         if (decision.IsAllowed)
         {
             return true;
@@ -258,11 +258,11 @@ public sealed partial class LicensingViewModel : ObservableObject
         // reports "other".
         return feature switch
         {
-            ProFeature.ExportSingleMaster => "export_master",
-            ProFeature.ExportMasteringPack => "export_pack",
-            ProFeature.AlbumBatch => "album_batch",
-            ProFeature.SessionSave => "session_save",
-            ProFeature.NeuralStems => "neural_stems",
+            ProFeature.LosslessMasterExport => "export_master",
+            ProFeature.DistributionPackExport => "export_pack",
+            ProFeature.AlbumBatchExport => "album_batch",
+            ProFeature.UnlimitedSessionSave => "session_save",
+            ProFeature.NeuralStemPacks => "neural_stems",
             _ => "other"
         };
     }

@@ -3,10 +3,10 @@
  * album batch, tour and session helpers together and routes their status text into one shared
  * status line. Parameter edits go into a debounced history: each edit restarts a 420 ms timer, and
  * the current rack is built and recorded when that timer fires or when undo, redo, slot switching
- * or the mix fixer needs a settled state. A separate 180 ms timer batches re-analysis, resyncing
- * playback while audio plays and running a preview analysis otherwise. The listen source and the
- * pane highlights both come from the reference and bypass flags, and reference listening wins over
- * bypass.
+ * or the mix fixer needs a settled state. A separate 180 ms timer batches the preview analysis,
+ * playing or not, since the engine already holds the edited parameters. The listen source and the
+ * pane highlights both come from the reference and bypass flags, and reference listening wins
+ * over bypass.
  */
 using System;
 using System.Collections.Generic;
@@ -26,7 +26,6 @@ using QuaneVo.Core.Abstractions;
 using QuaneVo.Core.Localization;
 using QuaneVo.Core.Export;
 using QuaneVo.Core.Licensing;
-using QuaneVo.Core.Analysis;
 using QuaneVo.Core.Ai;
 using QuaneVo.Core.Album;
 using QuaneVo.Core.Sessions;
@@ -40,14 +39,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     /// and only fed settled states through FlushPendingHistory.
     /// </summary>
     private readonly RackHistoryService _history = new();
-    private readonly DispatcherTimer _analysisDebounceTimer;
-    private readonly DispatcherTimer _historyDebounceTimer;
-    /// <summary>
-    /// Allows one holder at a time, since it is created with an initial and maximum count of 1.
-    /// </summary>
-    private readonly SemaphoreSlim _previewGate = new(1, 1);
-    private double _lastTimePosSec = -1;
-    private double _lastTimeDurSec = -1;
 
     public MainWindowViewModel(
         IMasteringEngine engine,
@@ -83,14 +74,23 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             featureGate,
             _localization,
             linkOpener,
-            session =>
+            SetStatusMessage,
+            unlocked =>
             {
                 OnnxPackStatusText = Loc.Format("Header.OnnxStatus", Stems.InstalledOnnxPackCount);
-                StatusMessage = session.IsActive ? Loc.Format("Status.Unlocked", session.Tier.PrimaryName) : Loc["Status.AppLicenseDeactivated"];
+                StatusMessage = unlocked ? Loc.Format("Status.Unlocked", licenseService.CurrentStatus.Edition) : Loc["Status.AppLicenseDeactivated"];
             },
-            isFfmpegRequired => IsFfmpegRequired = isFfmpegRequired,
             _telemetry,
-            () => IsBusy,
+            () =>
+            {
+                // Claims the one-time first-activation flag in the preferences, so only the first
+                // activation is reported as the first.
+                var prefs = prefsRepo.Load();
+                if (prefs.HasTrackedFirstProActivation) return false;
+                prefs.HasTrackedFirstProActivation = true;
+                prefsRepo.Save(prefs);
+                return true;
+            },
             trialService);
         Metrology = new MetrologyViewModel(_localization);
         Ai = new AiAssistantViewModel(_localization);
@@ -116,53 +116,42 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // Runs silently so that startup does not post a device count to the status line.
         RefreshAudioDevicesInternal(silent: true);
 
+        // A tour step switches the view (split compare or console) and the rack tab itself.
         Tour = new GuidedTourViewModel(
             prefsRepo,
-            (page, tab) => RequestTourSwitch?.Invoke(this, new TourSwitchEventArgs(page, tab)),
-            t => RequestTourTheme?.Invoke(this, new TourThemeEventArgs(t)),
-            p => RequestTourPage?.Invoke(this, new TourPageEventArgs(p.Folder, p.File)));
+            (split, tab) =>
+            {
+                if (split is bool s)
+                {
+                    if (s) ShowSplitCompareView(); else ShowConsoleView();
+                }
 
-        // Parses the saved stem mode case-insensitively and falls back to Compatibility when the
+                if (tab is int t) SelectedRackTabIndex = t;
+            },
+            SetStatusMessage,
+            TrackTourStepViewed);
+
+        // Parses the saved stem mode case-insensitively and falls back to AnalyticRealtime when the
         // stored text is missing or unknown.
-        QuaneVo.Core.Ai.StemEngineMode savedMode = Enum.TryParse(prefsRepo.Load().PreferredStemEngineMode, true, out QuaneVo.Core.Ai.StemEngineMode m) ? m : QuaneVo.Core.Ai.StemEngineMode.Compatibility;
-        // A saved non-Compatibility mode is downgraded when the licence no longer allows stem
-        // rebalancing, so a lapsed licence cannot reopen in a Pro stem mode.
-        if (savedMode != QuaneVo.Core.Ai.StemEngineMode.Compatibility && !featureGate.Evaluate(ProFeature.StemRebalance).IsAllowed)
+        QuaneVo.Core.Ai.StemEngineMode savedMode = Enum.TryParse(prefsRepo.Load().PreferredStemEngineMode, true, out QuaneVo.Core.Ai.StemEngineMode m) ? m : QuaneVo.Core.Ai.StemEngineMode.AnalyticRealtime;
+        // A saved neural mode is downgraded when the licence no longer allows the neural stem
+        // packs, so a lapsed licence cannot reopen in a Pro stem mode.
+        if (savedMode != QuaneVo.Core.Ai.StemEngineMode.AnalyticRealtime && !featureGate.Evaluate(ProFeature.NeuralStemPacks).IsAllowed)
         {
-            savedMode = QuaneVo.Core.Ai.StemEngineMode.Compatibility;
+            savedMode = QuaneVo.Core.Ai.StemEngineMode.AnalyticRealtime;
         }
 
         Multiband = new MultibandViewModel(OnAnyParamChanged);
         Stems = new StemRebalanceViewModel(
             OnAnyParamChanged,
-            telemetry: null,
+            modelManager: null,
             trialService,
-            tryCheckProFeature: feature => TryCheckProFeature(feature),
-            restoreConsoleAfterBatch: () => RestoreConsoleEngineAfterBatchAsync(),
-            sampleRateGuard: feature =>
-            {
-                // With no engine there is no rate to compare, so the guard lets the stem action
-                // through.
-                if (_engine == null)
-                {
-                    return true;
-                }
-
-                uint actual = _engine.SampleRate;
-                // Passes when the album keeps native rates or its target equals the engine rate.
-                // For example, an engine at 48000 with an album target of 44100 and native mode
-                // off fails, and the locked-rate message shows the actual 48000.
-                if (Album.UseNativeTargetSampleRate || Album.TargetSampleRate == actual)
-                {
-                    return true;
-                }
-
-                StatusMessage = Loc.Format("Post.StemSampleRateLocked", actual);
-                return false;
-            },
-            initialPreferredMode: savedMode,
-            currentUiLanguage: _localization.CurrentLanguage,
-            onPreferredStemModeChanged: mode => prefsRepo.Save(prefsRepo.Load() with { PreferredStemEngineMode = mode.ToString() }));
+            isProUnlocked: () => IsProAccessGranted(featureGate),
+            onStemTrialExhausted: OnStemCutLimitReached,
+            hardwareProfile: null,
+            initialEngineMode: savedMode,
+            initialLanguage: _localization.CurrentLanguage,
+            onEngineModeChanged: OnStemEngineModeChanged);
 
         _onnxPackStatusText = Loc.Format("Header.OnnxStatus", Stems.InstalledOnnxPackCount);
 
@@ -170,9 +159,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // The album view model pulls parameters through BuildParams on demand, so it always sees
         // the current rack instead of a copy taken at construction.
         Album = new AlbumBatchViewModel(batchService, BuildParams, msg => StatusMessage = msg, 
-            _localization, loopState => IsLoopEnabled = loopState,
-            restoreConsoleAfterBatch: () => RestoreConsoleEngineAfterBatchAsync(),
-            tryCheckProFeature: feature => TryCheckProFeature(feature));
+            _localization, SetBusy,
+            restoreConsoleEngineAsync: () => RestoreConsoleEngineAfterBatchAsync(),
+            tryCheckProFeature: feature => TryCheckProFeature(feature),
+            isGlobalBusy: GetBusy);
 
         MasteringParams defaultParams = SelectedPreset.CreateBaseParams();
         EqBands = new ObservableCollection<EqBandViewModel>();
@@ -184,7 +174,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         {
             // Properties are filled from the defaults before history is seeded, so BuildParams
             // returns the applied rack and not empty fields.
-            ApplyParamsToProperties(defaultParams, updateRack: false);
+            ApplyParamsToProperties(defaultParams);
             _history.Initialize(BuildParams());
             RefreshEqCurveOnly();
             StatusMessage = Loc["Status.Ready"];
@@ -203,27 +193,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         _meterTimer.Tick += OnMeterTick;
         _meterTimer.Start();
 
+        // Each burst of restarts produces exactly one preview analysis once edits pause for 180 ms;
+        // the engine already got the parameters from OnAnyParamChanged, also during playback.
         _analysisDebounceTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
-        _analysisDebounceTimer.Tick += async (_, _) =>
-        {
-            // Stopping first makes each burst of restarts produce exactly one run once edits pause
-            // for 180 ms.
-            _analysisDebounceTimer.Stop();
-            if (_engine is null || !HasAudio)
-            {
-                return;
-            }
-
-            // During playback the engine is resynced and playback resumed, rather than running an
-            // offline preview analysis.
-            if (IsPlaying)
-            {
-                await SyncProcessingAsync(replayAfterSync: true);
-                return;
-            }
-
-            await RunPreviewAnalysisAsync();
-        };
+        _analysisDebounceTimer.Tick += OnAnalysisDebounceTick;
 
         _historyDebounceTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(420) };
         // Fires 420 ms after the last scheduled edit and records that settled state as one undo
@@ -268,8 +241,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     /// </summary>
     public bool CanExport => HasAudio && !IsBusy;
     public bool CanMatchReference => HasAudio && HasReference && !IsBusy;
-
-    public bool IsConsoleMode => !IsSplitCompareMode && !IsAlbumBatchMode;
 
     /// <summary>
     /// A pending, unrecorded edit counts as undoable. UndoRack flushes it first, so the undo button
@@ -367,7 +338,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     [RelayCommand]
     private void ToggleMonoMonitor() =>
-        MonitorMode = MonitorMode == MonitorMode.MonoBalancedSum ? MonitorMode.Stereo : MonitorMode.MonoBalancedSum;
+        MonitorMode = MonitorMode == MonitorMode.MonoSum ? MonitorMode.Studio : MonitorMode.MonoSum;
 
     [RelayCommand]
     private async Task ApplyMixDoctorFixesAsync()
@@ -421,7 +392,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                             // Prefers an existing bell cut in the 160–420 Hz mud range and falls
                             // back to the second band. If fewer than two bands exist, nothing is
                             // changed or counted.
-                            var mud = EqBands.FirstOrDefault(b => b.FilterType == EqFilterType.BellCut && b.FreqHz is >= 160d and <= 420d)
+                            var mud = EqBands.FirstOrDefault(b => b.FilterType == EqFilterType.Bell && b.FreqHz is >= 160d and <= 420d)
                                 ?? EqBands.ElementAtOrDefault(1);
                             if (mud is not null)
                             {
@@ -444,7 +415,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                             EqEnabled = true;
                             // Same approach as the mud fix, but it searches the 2800–6500 Hz
                             // sibilance range and falls back to the fifth band.
-                            var sib = EqBands.FirstOrDefault(b => b.FilterType == EqFilterType.BellCut && b.FreqHz is >= 2800d and <= 6500d)
+                            var sib = EqBands.FirstOrDefault(b => b.FilterType == EqFilterType.Bell && b.FreqHz is >= 2800d and <= 6500d)
                                 ?? EqBands.ElementAtOrDefault(4);
                             if (sib is not null)
                             {
@@ -527,7 +498,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // the original, and the processed master is the default. The loudness-match flag is passed
         // with every mode.
         ListenSourceMode mode = IsListeningReference && HasReference
-            ? ListenSourceMode.ReferenceOnly
+            ? ListenSourceMode.Reference
             : IsBypassed
                 ? ListenSourceMode.Original
                 : ListenSourceMode.Master;
@@ -600,10 +571,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             return;
         }
 
-        // The restored rack is applied without updating the rack, and OnAnyParamChanged gets
-        // updateHistory: false, so the restore is not recorded as a new edit.
-        ApplyParamsToProperties(restored, updateRack: false);
-        OnAnyParamChanged(updateHistory: false);
+        // The restored rack is applied with live updates suppressed, and OnAnyParamChanged gets
+        // recordHistory: false, so the restore is not recorded as a new edit.
+        ApplyParamsToProperties(restored);
+        OnAnyParamChanged(recordHistory: false);
         NotifyHistoryStateChanged();
         StatusMessage = Loc["Status.Undone"];
     }
@@ -623,8 +594,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             return;
         }
 
-        ApplyParamsToProperties(restored, updateRack: false);
-        OnAnyParamChanged(updateHistory: false);
+        ApplyParamsToProperties(restored);
+        OnAnyParamChanged(recordHistory: false);
         NotifyHistoryStateChanged();
         StatusMessage = Loc["Status.Redone"];
     }
@@ -648,8 +619,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // The current rack is handed over together with the target slot, and whatever the history
         // returns is applied as the new rack state.
         MasteringParams restored = _history.SwitchSlot(slot, BuildParams());
-        ApplyParamsToProperties(restored, updateRack: false);
-        OnAnyParamChanged(updateHistory: false);
+        ApplyParamsToProperties(restored);
+        OnAnyParamChanged(recordHistory: false);
         NotifyHistoryStateChanged();
         // Slots are zero-based inside the code but shown one-based, so the argument "2" reports
         // slot 3.
@@ -675,7 +646,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         // Importing a custom model pack needs the Pro stem feature; when it is not allowed, the
         // call returns before touching the file.
-        if (!TryCheckProFeature(ProFeature.StemRebalance))
+        if (!TryCheckProFeature(ProFeature.NeuralStemPacks))
         {
             return;
         }

@@ -107,7 +107,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             var suggestion = await Task.Run(() => _engine.MatchReference(amt));
             // Parameters are applied without history, and then a single RecordState stores the
             // result, so the whole match becomes one undo step and not one step per property.
-            ApplyParamsToProperties(suggestion.Params, recordHistory: false);
+            ApplyParamsToProperties(suggestion.Params);
             if (_history.RecordState(BuildParams()))
             {
                 NotifyHistoryStateChanged();
@@ -207,7 +207,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         SoloSelectedBand = false;
         // Restores the base parameters of the selected platform preset. The following
         // OnAnyParamChanged records history, so the reset is undoable as a single step.
-        ApplyParamsToProperties(SelectedPreset.CreateBaseParams(), recordHistory: false);
+        ApplyParamsToProperties(SelectedPreset.CreateBaseParams());
         Ai.SetRawAutoMasterNotes(Array.Empty<string>());
         OnAnyParamChanged();
         StatusMessage = Loc["Status.RackReset"];
@@ -258,8 +258,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             // Respect filter modes (GainDb is 0 for High/Low-Pass formats)
             var type = band.FilterType;
             bool isDynamic = type == EqFilterType.LowPass || 
-                             type == EqFilterType.HighPass || 
-                             type == EqFilterType.MonoBass;
+                             type == EqFilterType.HighPass;
             
             // Filter types with no gain keep their GainDb; other types clamp to ±12 dB, e.g. 15
             // becomes 12.
@@ -640,7 +639,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             // Preset, genre, character and intensity are copied before Task.Run, so every engine
             // call below uses the same inputs even if the selection changes while awaiting.
             var suggestion = await Task.Run(() => _engine.AutoMaster(presetId, genreId, characterId, intensity));
-            ApplyParamsToProperties(suggestion.Params, recordHistory: false);
+            ApplyParamsToProperties(suggestion.Params);
 
             Ai.SetAutoMasterSuggestion(suggestion, SelectedGenre.Name, SelectedCharacter.Name,
                 SelectedPreset.Name, intensity, genreId, presetId);
@@ -775,7 +774,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         // Without the pro feature it returns without saving and sets no status here. The work is
         // synchronous and always ends in a completed task.
-        if (!TryCheckProFeature(ProFeature.SessionProject))
+        if (!TryCheckProFeature(ProFeature.UnlimitedSessionSave))
         {
             return Task.CompletedTask;
         }
@@ -856,9 +855,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 _suppressLiveUpdates = false;
             }
 
-            // Runs after suppression is lifted, so the saved parameters reach the engine and are
-            // recorded in history.
-            ApplyParamsToProperties(doc.Params, recordHistory: true);
+            // Restores the saved rack and release metadata; each branch below then sends it to the
+            // engine and records it in history.
+            ApplyParamsToProperties(doc.Params, applyMetadata: true);
             Ai.SetRawAutoMasterNotes(doc.AutoMasterNotes);
 
             if (!string.IsNullOrWhiteSpace(doc.AudioFilePath) && File.Exists(doc.AudioFilePath))
@@ -936,7 +935,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             _suppressLiveUpdates = false;
         }
 
-        ApplyParamsToProperties(selected.Params, recordHistory: false);
+        ApplyParamsToProperties(selected.Params);
         OnAnyParamChanged();
         StatusMessage = Loc.Format("Status.PresetApplied", selected.Name);
     }

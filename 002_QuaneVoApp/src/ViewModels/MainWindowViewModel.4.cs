@@ -22,14 +22,10 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using QuaneVo.Core.Analysis;
-using QuaneVo.Core.Analytics;
-using QuaneVo.Core.Analytics.Qc;
 using QuaneVo.Core.Export;
 using QuaneVo.Core.Models;
 using System.Globalization;
 using QuaneVo.Core.Licensing;
-using QuaneVo.Core.Validators;
 using QuaneVo.App.Services;
 using QuaneVo.Core.Localization;
 
@@ -156,7 +152,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
   {
     if (_exportService is null || !HasAudio || IsBusy || string.IsNullOrWhiteSpace(folderPath)) return;
 
-    if (!TryCheckProFeature(ProFeature.DistributionPack)) return;
+    if (!TryCheckProFeature(ProFeature.DistributionPackExport)) return;
 
     IsBusy = true;
     StatusMessage = Loc["Status.ExportingPack"];
@@ -183,12 +179,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
   }
 
   /// <summary>
-  /// Telemetry-only hook for exceptions caught at a UI boundary; every report is flagged fatal, and
-  /// the boundary defaults to ui_action.
+  /// Telemetry-only hook for exceptions caught at a UI boundary; every report is flagged fatal
+  /// (not handled), and the boundary defaults to ui_action.
   /// </summary>
   public void ReportUiException(Exception ex, string boundary = "ui_action")
   {
-    _telemetry.TrackException(ex, boundary, fatal: true);
+    _telemetry.TrackException(ex, boundary, handled: false);
   }
 
   /// <summary>
@@ -332,7 +328,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
       StemRebalance = Stems.ToConfig(),
       EqEnabled = EqEnabled,
       EqAntiCramping = EqAntiCramping,
-      EqPhaseMode = EqLinearPhase ? EqPhaseMode.Linear : EqPhaseMode.Minimum,
+      EqPhaseMode = EqLinearPhase ? EqPhaseMode.LinearPhase : EqPhaseMode.MinimumPhase,
       SoloEqBand = soloBand,
       EqBands = EqBands.Select(b => b.ToConfig()).ToList(),
       UnmaskAmount = UnmaskAmount,
@@ -406,7 +402,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
       EqEnabled = p.EqEnabled;
       EqAntiCramping = p.EqAntiCramping;
-      EqLinearPhase = p.EqPhaseMode == EqPhaseMode.Linear;
+      EqLinearPhase = p.EqPhaseMode == EqPhaseMode.LinearPhase;
       // A null band list is synced as an empty list rather than skipped.
       SyncEqBandsCollection(p.EqBands ?? new List<EqBandConfig>());
       // The solo index is restored only when it falls inside the synced bands, and an out-of-range

@@ -11,58 +11,20 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using QuaneVo.App.Services;
-using QuaneVo.Core.Analysis;
-using QuaneVo.Core.Audio;
-using QuaneVo.Core.Macros;
 using QuaneVo.Core.Ai;
-using QuaneVo.Core.Mastering;
 using QuaneVo.Core.Localization;
 using QuaneVo.Core.Models;
 using QuaneVo.Core.Presets;
-using QuaneVo.Core.StemSeparation;
 using QuaneVo.Core.Projects;
 
 namespace QuaneVo.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 {
-    /// <summary>
-    /// These initial values are the limiter defaults, for example a -8 LUFS target under a -1 dBTP
-    /// ceiling with 4x oversampling and 0.82 stereo link.
-    /// </summary>
-    [ObservableProperty] private bool _useTargetLufsLock = true;
-    [ObservableProperty] private double _limiterTargetLufs = -8.0;
-    [ObservableProperty] private double _limiterCeilingDbtp = -1.0;
-    [ObservableProperty] private double _limiterDriveDb = 0.0;
-    [ObservableProperty] private double _limiterReleaseMs = 120.0;
-    [ObservableProperty] private double _limiterLookaheadMs = 1.0;
-    [ObservableProperty] private uint _limiterOversampling = 4;
     [ObservableProperty] private LimiterStyle _limiterStyle = LimiterStyle.Transparent;
-    [ObservableProperty] private double _limiterStereoLink = 0.82;
-    [ObservableProperty] private string _selectedSampleRateOption = "Project";
-    [ObservableProperty] private BitDepth _exportBitDepth = BitDepth.Float32;
-    [ObservableProperty] private DitherMode _ditherMode = DitherMode.Off;
-    [ObservableProperty] private ExportFormat _exportFormat = ExportFormat.Wav;
-    [ObservableProperty] private CodecSimulationMode _codecSimulation = CodecSimulationMode.None;
-    [ObservableProperty] private bool _codecDeltaOnly;
-    [ObservableProperty] private MonitorMode _monitorMode = MonitorMode.Off;
-    [ObservableProperty] private string _metaTitle = "Untitled";
-    [ObservableProperty] private string _metaArtist = "";
-    [ObservableProperty] private string _metaAlbum = "";
-    [ObservableProperty] private string _metaYear = "";
-    [ObservableProperty] private string _metaIsrc = "";
-    [ObservableProperty] private bool _alsoExportPromoMp3;
-    [ObservableProperty] private bool _alsoExportQcReport;
-    [ObservableProperty] private bool _isLowGpuMode;
-
-    [ObservableProperty]
-    private LanguageDescriptor _selectedLanguage = LanguageDescriptor.English;
 
     [ObservableProperty]
     private AudioOutputDevice? _selectedAudioDevice;
-
-    [ObservableProperty] private bool _isSplitCompareMode;
-    [ObservableProperty] private bool _isAlbumBatchMode;
 
     /// <summary>
     /// Has no backing field, so the split-compare and album-batch hooks below raise its change

@@ -13,19 +13,12 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using QuaneVo.App.Services;
-using QuaneVo.Core.Analysis;
-using QuaneVo.Core.BatchProcessing;
 using QuaneVo.Core.Licensing;
-using QuaneVo.Core.Modes;
 using QuaneVo.Core.Models;
-using QuaneVo.Core.Pipeline;
 using QuaneVo.Core.Ai;
 using QuaneVo.Core.Projects;
-using QuaneVo.Core.Servicing;
 using QuaneVo.Core.Telemetry;
-using QuaneVo.Core.TrackVariations;
 using QuaneVo.NativeInterop;
-using CoreWaveFormat = QuaneVo.Core.Models.WaveFormat;
 
 namespace QuaneVo.App.ViewModels;
 
@@ -48,66 +41,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     private static readonly string[] VariationCharacterIds = ["punchy", "analog", "balanced"];
 
-    /// <summary>
-    /// The toolkit generates a public property for each field, and its setter calls the matching
-    /// On...Changed hook only when the new value differs from the old one, so setting the same
-    /// value twice does not refresh anything.
-    /// </summary>
-    [ObservableProperty] private bool _eqAntiCramping = true;
-    [ObservableProperty] private bool _eqLinearPhase;
-    [ObservableProperty] private bool _soloSelectedBand;
-    [ObservableProperty] private bool _compressorEnabled;
-    [ObservableProperty] private double _compThresholdDb = -24.0;
-    [ObservableProperty] private double _compRatio = 3.0;
-    [ObservableProperty] private double _compAttackMs = 10.0;
-    [ObservableProperty] private double _compReleaseMs = 120.0;
-    [ObservableProperty] private double _compKneeDb = 2.0;
-    [ObservableProperty] private double _compSidechainHpfHz = 40.0;
-    [ObservableProperty] private double _compMakeupDb;
-    [ObservableProperty] private double _compMix = 1.0;
-    [ObservableProperty] private bool _compAutoRelease;
-    [ObservableProperty] private double _compDetectorRms = 1.0;
-    [ObservableProperty] private double _compStereoLink = 1.0;
-    [ObservableProperty] private bool _stereoEnabled;
-    [ObservableProperty] private double _monoMakerHz = 150.0;
-    [ObservableProperty] private double _stereoWidth = 100.0;
-    [ObservableProperty] private double _unmaskAmount;
-    [ObservableProperty] private double _deharshAmount;
-    [ObservableProperty] private bool _saturationEnabled;
     [ObservableProperty] private SaturationMode _saturationMode = SaturationMode.Tape;
-    [ObservableProperty] private double _saturationDriveDb;
-    [ObservableProperty] private double _saturationMix = 1.0;
-    [ObservableProperty] private bool _preClipperEnabled;
-    [ObservableProperty] private double _preClipperThresholdDb = -1.0;
-    [ObservableProperty] private double _preClipperKneeDb = 1.5;
-    [ObservableProperty] private double _preClipperMix = 1.0;
-    [ObservableProperty] private bool _limiterEnabled = true;
-    [ObservableProperty] private bool _useTargetLufsLock;
-    [ObservableProperty] private double _limiterTargetLufs = -14.0;
-    [ObservableProperty] private double _limiterCeilingDbtp = -1.0;
-    [ObservableProperty] private double _limiterDriveDb;
-    [ObservableProperty] private double _limiterReleaseMs = 100.0;
-    [ObservableProperty] private double _limiterLookaheadMs = 5.0;
-    /// <summary>
-    /// Unsigned, so it can never be negative; the default of 1 is the lowest value the UI starts
-    /// from.
-    /// </summary>
-    [ObservableProperty] private uint _limiterOversampling = 1;
-    [ObservableProperty] private LimiterStyle _limiterStyle = LimiterStyle.Clean;
-    [ObservableProperty] private double _limiterStereoLink = 1.0;
-    /// <summary>
-    /// A string rather than a number, so the default option "ORIGINAL" can sit next to numeric
-    /// rates.
-    /// </summary>
-    [ObservableProperty] private string _selectedSampleRateOption = "ORIGINAL";
-    [ObservableProperty] private BitDepth _exportBitDepth = BitDepth.Bit24;
-    [ObservableProperty] private DitherMode _ditherMode = DitherMode.None;
-    [ObservableProperty] private ExportFormat _exportFormat = ExportFormat.Wav;
-    [ObservableProperty] private CodecSimulationMode _codecSimulation;
-    [ObservableProperty] private bool _codecDeltaOnly;
-    [ObservableProperty] private MonitorMode _monitorMode = MonitorMode.NormalA;
     [ObservableProperty] private double _monitorTrimDb;
-    [ObservableProperty] private bool _isLowGpuMode;
 
     /// <summary>
     /// A new processing property gets no live refresh unless it has a hook like these that calls

@@ -30,8 +30,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     private static bool IsProAccessGranted(ILicenseFeatureGate featureGate)
     {
-        // A disabled gate grants access whatever the unlock state.
-        return featureGate.Mode == LicenseGateMode.Disabled || featureGate.IsProUnlocked;
+        // A gate that lets every feature through grants access whatever the unlock state, as the
+        // gate's own Evaluate does.
+        return featureGate.Mode == LicenseGateMode.BypassForTests || featureGate.IsProUnlocked;
     }
 
     private void OnStemCutLimitReached()
@@ -43,9 +44,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     private void OnStemEngineModeChanged(StemEngineMode mode)
     {
-        // Realtime never needs Pro. Any other mode that fails the check is reverted later on the
-        // UI thread, and preferences are left unchanged.
-        if (mode != StemEngineMode.Realtime && !TryCheckProFeature(ProFeature.AdvancedStemEngine))
+        // AnalyticRealtime never needs Pro. Any other mode that fails the check is reverted later
+        // on the UI thread, and preferences are left unchanged.
+        if (mode != StemEngineMode.AnalyticRealtime && !TryCheckProFeature(ProFeature.NeuralStemPacks))
         {
             Dispatcher.UIThread.Post(() => Stems?.RevertEngineModeToRealtime());
             return;

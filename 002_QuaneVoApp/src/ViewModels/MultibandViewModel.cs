@@ -212,16 +212,16 @@ public sealed class QcCheckViewModel
         Platform = item.Platform;
         Summary = item.Summary;
         Detail = item.Detail;
-        // Any status other than Ok or Warning shows as FAIL.
+        // Any status other than Pass or Warning shows as FAIL.
         BadgeText = item.Status switch
         {
-            QcStatus.Ok => "OK",
+            QcStatus.Pass => "OK",
             QcStatus.Warning => "WARN",
             _ => "FAIL",
         };
         BadgeBrush = new SolidColorBrush(item.Status switch
         {
-            QcStatus.Ok => Avalonia.Media.Color.Parse("#10B981"),
+            QcStatus.Pass => Avalonia.Media.Color.Parse("#10B981"),
             QcStatus.Warning => Avalonia.Media.Color.Parse("#F59E0B"),
             _ => Avalonia.Media.Color.Parse("#F43F5E"),
         });

@@ -60,9 +60,9 @@ namespace QuaneVo.App.ViewModels
         // ── Hardware-Aware Stem Engine ──
         public IReadOnlyList<StemEngineMode> AvailableEngineModes { get; } = new[]
         {
-            StemEngineMode.LightweightRealtime,
-            StemEngineMode.BalancedMixed,
-            StemEngineMode.PremiumOffline
+            StemEngineMode.AnalyticRealtime,
+            StemEngineMode.NeuralFast,
+            StemEngineMode.NeuralStudioHd
         };
 
         public MachineHardwareProfile HardwareProfile { get; }
@@ -74,7 +74,7 @@ namespace QuaneVo.App.ViewModels
         public void RevertEngineModeToRealtime()
         {
             _suppress = true;
-            SelectedEngineMode = StemEngineMode.LightweightRealtime;
+            SelectedEngineMode = StemEngineMode.AnalyticRealtime;
             _suppress = false;
         }
 
@@ -144,7 +144,7 @@ namespace QuaneVo.App.ViewModels
         private bool _otherSolo;
 
         /// <summary>
-        /// Catalogue packs with Installed status plus non-empty custom .onnx files, recomputed by
+        /// Catalogue packs with Verified status plus non-empty custom .onnx files, recomputed by
         /// RefreshOnnxStatus.
         /// </summary>
         [ObservableProperty]
@@ -157,7 +157,7 @@ namespace QuaneVo.App.ViewModels
             Func<bool>? isProUnlocked = null,
             Action? onStemTrialExhausted = null,
             MachineHardwareProfile? hardwareProfile = null,
-            StemEngineMode initialEngineMode = StemEngineMode.LightweightRealtime,
+            StemEngineMode initialEngineMode = StemEngineMode.AnalyticRealtime,
             string initialLanguage = "fr",
             Action<StemEngineMode>? onEngineModeChanged = null)
         {
@@ -256,7 +256,7 @@ namespace QuaneVo.App.ViewModels
         {
             // Catalogue packs are counted by their reported status, not by scanning the directory.
             var states = _modelManager.InspectCatalog();
-            var installedFromCatalog = states.Count(s => s.Status == StemModelPackStatus.Installed);
+            var installedFromCatalog = states.Count(s => s.Status == StemModelPackStatus.Verified);
 
             // Custom drops = any *.onnx in the dir that does NOT match an
             // official catalog filename (those are already counted above).
@@ -305,7 +305,7 @@ namespace QuaneVo.App.ViewModels
                 string.Empty,
                 string.Empty,
                 "User-imported ONNX model",
-                StemEngineMode.BalancedMixed,
+                StemEngineMode.NeuralFast,
                 8,
                 0);
 

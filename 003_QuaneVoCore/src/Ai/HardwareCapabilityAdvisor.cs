@@ -94,10 +94,10 @@ public static class HardwareCapabilityAdvisor
                 hw,
                 tier,
                 packId,
-                SuggestOptiGpuRuntimeOnThisMachine: analyticRealtimeFloor,
-                StudioHdRecommendable: studioHdCapable,
-                SuggestedMaxChunkSeconds: chunkSeconds,
-                SuggestedMergeHopSeconds: hopSeconds);
+                SupportsNeuralFast: analyticRealtimeFloor,
+                SupportsNeuralStudioHd: studioHdCapable,
+                EstimatedFastSecsPer3Min: chunkSeconds,
+                EstimatedHdSecsPer3Min: hopSeconds);
     }
 
     private static (string Description, double VramGb, bool Discrete) ProbeGpuBestEffort(double totalRamGb)

@@ -6,5 +6,6 @@ namespace QuaneVo.Core.Licensing;
 
 public interface IRevocationFeedClient
 {
-    Task<string> FetchRawFeedAsync(Uri feedUri, CancellationToken cancellationToken = default);
+    /// <summary>Null when the feed could not be fetched.</summary>
+    Task<string?> FetchRawFeedAsync(Uri feedUri, CancellationToken cancellationToken = default);
 }

@@ -42,4 +42,6 @@ public enum LicenseGateMode
 {
     EvaluationOpen = 0,
     Enforced = 1,
+    /// <summary>Lets every feature through; for test hosts only, never set by the app.</summary>
+    BypassForTests = 2,
 }
