@@ -1,7 +1,8 @@
 /*
- * Checks a signed revocation list through the native library and maps the JSON reply into a
- * RevocationVerificationResult. Unlike the engine wrapper, it returns failures as an unsuccessful
- * result with a message instead of throwing. This covers a missing or unloadable native library.
+ * Checks a licence key and a signed revocation list through the native library and maps the JSON
+ * replies into a LicenseVerificationResult and a RevocationVerificationResult. Unlike the engine
+ * wrapper, it returns failures as an unsuccessful result with a message instead of throwing. This
+ * covers a missing or unloadable native library.
  * Every native reply string that is received is freed in the finally block.
  */
 using System;
@@ -63,6 +64,98 @@ public sealed class NativeLicenseVerifier : INativeLicenseVerifier
     }
 
     /// <summary>
+    /// Checks a licence key in the native library. A degraded process integrity gives IntegrityError
+    /// without calling it; a null key is sent as a null pointer with length 0; appBuildUtc defaults
+    /// to BuildMetadata.AppBuildUtc and is sent as Unix seconds; extra revoked ids go as one
+    /// comma-separated list. Failures come back as a refused result, never as an exception.
+    /// </summary>
+    public unsafe LicenseVerificationResult Verify(string rawKey, byte[]? publicKeySpkiDer = null, DateTimeOffset? appBuildUtc = null, IReadOnlyCollection<string>? extraRevokedKeyIds = null)
+    {
+        if (string.IsNullOrWhiteSpace(rawKey))
+        {
+            return new LicenseVerificationResult(LicenseValidationStatus.InvalidFormat, null, "Empty licence key.");
+        }
+
+        var degraded = _integrityGuard.CheckIntegrityDegradedReason();
+        if (degraded is not null)
+        {
+            return new LicenseVerificationResult(LicenseValidationStatus.IntegrityError, null, degraded);
+        }
+
+        var buildUnixSecs = (appBuildUtc ?? BuildMetadata.AppBuildUtc).ToUnixTimeSeconds();
+        var revokedCsv = extraRevokedKeyIds is { Count: > 0 } ? string.Join(',', extraRevokedKeyIds) : null;
+        var ptr = IntPtr.Zero;
+
+        try
+        {
+            fixed (byte* spki = publicKeySpkiDer)
+            {
+                ptr = NativeMethods.lf_verify_license_v1(
+                    rawKey,
+                    spki,
+                    (uint)(publicKeySpkiDer?.Length ?? 0),
+                    buildUnixSecs,
+                    revokedCsv);
+            }
+
+            if (ptr == IntPtr.Zero)
+            {
+                return new LicenseVerificationResult(LicenseValidationStatus.Corrupted, null, "Native licence verifier returned null.");
+            }
+
+            var json = System.Runtime.InteropServices.Marshal.PtrToStringUTF8(ptr) ?? string.Empty;
+            var envelope = JsonSerializer.Deserialize<FfiEnvelope<NativeLicenseResultDto>>(json, QuaneVoJson.Options);
+            if (envelope is null || !envelope.Ok || envelope.Data is null)
+            {
+                return new LicenseVerificationResult(
+                    LicenseValidationStatus.Corrupted,
+                    null,
+                    envelope?.Error ?? "Invalid licence verification response.");
+            }
+
+            var data = envelope.Data;
+            return new LicenseVerificationResult(data.Status, data.Payload is null ? null : ToPayload(data.Payload), data.ErrorDetail);
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException or JsonException)
+        {
+            return new LicenseVerificationResult(LicenseValidationStatus.IntegrityError, null, $"Native licence verifier unavailable: {ex.Message}");
+        }
+        finally
+        {
+            if (ptr != IntPtr.Zero)
+            {
+                NativeMethods.lf_free_string(ptr);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Maps the native payload; its dates are read as in VerifyRevocationList (UTC when no offset,
+    /// default when unparsable).
+    /// </summary>
+    private static LicensePayload ToPayload(NativeLicensePayloadDto p) => new()
+    {
+        V = p.V,
+        Product = p.Product,
+        KeyId = p.KeyId,
+        Tier = p.Tier,
+        Holder = p.Holder,
+        IssuedUtc = ParseUtc(p.IssuedUtc),
+        UpdatesUntilUtc = ParseUtc(p.UpdatesUntilUtc),
+        Features = p.Features,
+        Seats = p.Seats,
+    };
+
+    private static DateTimeOffset ParseUtc(string text) =>
+        DateTimeOffset.TryParse(
+            text,
+            System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal,
+            out var value)
+            ? value
+            : default;
+
+    /// <summary>
     /// A null key is sent as a null pointer with length 0. nowUtc defaults to the current UTC time
     /// and is sent as Unix seconds, which lets callers fix the clock. minAcceptedVersionMs is
     /// passed on unchanged.
@@ -116,7 +209,7 @@ public sealed class NativeLicenseVerifier : INativeLicenseVerifier
             // verified. A timestamp without an offset is read as UTC.
             var payload = new RevocationListPayload
             {
-                V = data.V,
+                SchemaVersion = data.V,
                 Product = data.Product,
                 Version = data.Version,
                 IssuedUtc = DateTimeOffset.TryParse(

@@ -50,8 +50,7 @@ public static class AppCompositionRoot
         var verifier = new NativeLicenseVerifier(integrity);
 
         var licenseService = new OfflineLicenseService(
-            nativeVerifier: verifier,
-            embeddedRegistryResourceName: null);
+            nativeVerifier: verifier);
         // 360B — augmenter le registre embarqué par les fingerprints connues-révoquées en cache (SMRSA-1 signé, sync opportuniste antérieure)
         var revSync = new RevocationSyncService(nativeVerifier: verifier);
         var cachedRev = revSync.LoadCached();
@@ -63,9 +62,9 @@ public static class AppCompositionRoot
         var enforceOnStartup = true;
         var enforceFromArgs = Environment.GetCommandLineArgs().Any(a => string.Equals(a, "--enforce-license", StringComparison.OrdinalIgnoreCase));
 
-        // Observe is chosen only when both flags are false; either flag selects Enforce.
+        // EvaluationOpen is chosen only when both flags are false; either flag selects Enforced.
         var gateMode = enforceOnStartup || enforceFromArgs
-            ? LicenseGateMode.Enforce : LicenseGateMode.Observe;
+            ? LicenseGateMode.Enforced : LicenseGateMode.EvaluationOpen;
 
         // 360B - essai local hors-ligne sur cette machine (chemin 0 a 60s avant que le serveur gere l'essai)
         var trialState = new OfflineTrialStateService();
@@ -103,7 +102,7 @@ public static class AppCompositionRoot
             : new PostHogAppTelemetryService(
                 prefs.AnonymousInstanceId,
                 prefs.TelemetryOptOut,
-                onChange: optOut =>
+                persistOptOut: optOut =>
                 {
                     // Persist whatever the user just switched
                     var created = prefsRepo.Load();
@@ -158,12 +157,12 @@ public static class AppCompositionRoot
             // ExceptionObject is typed as object; anything that is not an Exception is not
             // reported.
             if (args.ExceptionObject is Exception ex)
-                telemetry.TrackException(ex, source: "appdomain_unhandled", handled: false);
+                telemetry.TrackException(ex, boundary: "appdomain_unhandled", handled: false);
         };
 
         TaskScheduler.UnobservedTaskException += (_, args) =>
         {
-            telemetry.TrackException(args.Exception, source: "task_unobserved", handled: true);
+            telemetry.TrackException(args.Exception, boundary: "task_unobserved", handled: true);
         };
     }
 

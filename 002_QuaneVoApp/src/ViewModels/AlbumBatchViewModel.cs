@@ -97,7 +97,7 @@ public sealed partial class AlbumBatchViewModel : ObservableObject
     private string _progressText = "Ajoutez les pistes de votre EP ou Album (.wav, .flac, .mp3) pour homogénéiser le loudness et embarquer les métadonnées ISRC / BWF.";
 
     public AlbumBatchViewModel(
-        AlbumBatchService batchService,
+        AlbumBatchService? batchService,
         Func<MasteringParams> getBaseRack,
         Action<string> setGlobalStatus,
         ILocalizationService? localization = null,

@@ -1,9 +1,9 @@
 /*
  * Turns what the DSP engine reports (source warnings, mix-diagnostic issues, auto-master notes) into
- * text in the current UI language. Warnings and issues arrive as codes: a code with a text under
- * "SourceWarning.<code>" or "MixIssue.<code>" is shown localized, any other code falls back to what
- * the engine sent. Auto-master notes start with a localized summary of the choices and the source
- * loudness, followed by the engine's own notes as given.
+ * text in the current UI language. A warning or issue code with a text under "SourceWarning.<code>"
+ * or "MixIssue.<code>" is shown localized; anything else (such as a warning sentence) is shown as
+ * the engine sent it. Auto-master notes start with a localized summary of the choices and the
+ * source loudness, followed by the engine's own notes as given.
  */
 using System.Collections.Generic;
 using QuaneVo.Core.Localization;

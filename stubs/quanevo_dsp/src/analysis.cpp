@@ -2,8 +2,9 @@
  * Stand-in for the native DSP library quanevo_dsp: measurement of one signal. Loudness follows
  * ITU-R BS.1770 (K-weighting, 400 ms momentary and 3 s short-term windows, -70 LUFS absolute and
  * -10 LU relative gating, loudness range from gated 3 s values between the 10th and 95th
- * percentile); true peak is read on a 4x oversampled signal (12-tap windowed-sinc per phase). The
- * spectrum is an averaged 4096-point Hann FFT of the mid signal read on log-spaced points.
+ * percentile); true peak is read on a 4x oversampled signal (12-tap windowed-sinc per phase),
+ * interpolated next to the samples within 6 dB of the sample peak. The spectrum is an averaged
+ * 4096-point Hann FFT of the mid signal read on log-spaced points.
  */
 #include "dsp.hpp"
 
@@ -206,11 +207,16 @@ double truePeakLin(const Audio& a, size_t from, size_t to) {
     to = std::min(to, a.frames());
     double peak = 0;
     const std::vector<float>* ch[2] = {&a.l, &a.r};
-    for (int c = 0; c < (a.channels == 1 ? 1 : 2); ++c) {
+    int nch = a.channels == 1 ? 1 : 2;
+    for (int c = 0; c < nch; ++c)
+        for (size_t m = from; m < to; ++m) peak = std::max(peak, std::fabs(double((*ch[c])[m])));
+    // Interpolates only next to samples within 6 dB of the sample peak: a band-limited signal does
+    // not rise further than that between two samples.
+    float near = float(0.5 * peak);
+    for (int c = 0; c < nch; ++c) {
         const auto& x = *ch[c];
-        for (size_t m = from; m < to; ++m) {
-            peak = std::max(peak, std::fabs(double(x[m])));
-            if (m < 5 || m + 6 >= x.size()) continue;
+        for (size_t m = std::max<size_t>(from, 5); m < to && m + 6 < x.size(); ++m) {
+            if (std::fabs(x[m]) < near && std::fabs(x[m + 1]) < near) continue;
             for (int p = 1; p < 4; ++p) {
                 double y = 0;
                 for (int j = -5; j <= 6; ++j) y += x[m + j] * table.tap[p][j + 5];

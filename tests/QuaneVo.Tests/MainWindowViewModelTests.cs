@@ -1,0 +1,218 @@
+/*
+ * Jobs of the main window view model, driven through the model the composition root builds, on WAV
+ * files the tests write: loading a file, EQ edits, auto-master and its variation slots, undo and
+ * redo, user presets, the language switch, export gating and loading a session project.
+ */
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using QuaneVo.App.Composition;
+using QuaneVo.App.ViewModels;
+using QuaneVo.Core.Licensing;
+using QuaneVo.Core.Models;
+using QuaneVo.Core.Presets;
+using QuaneVo.Core.Projects;
+
+namespace QuaneVo.Tests;
+
+public class MainWindowViewModelTests
+{
+    private static MainWindowViewModel NewVm() => AppCompositionRoot.CreateMainWindowViewModel();
+
+    private static async Task<MainWindowViewModel> LoadedVmAsync(double amplitude = 0.5)
+    {
+        var vm = NewVm();
+        var wav = TestEnvironment.WriteSineWav(Path.Combine(TestEnvironment.NewFolder(), "mix.wav"), seconds: 3, amplitude: amplitude);
+        Assert.True(await vm.LoadAudioFileAsync(wav), vm.StatusMessage);
+        return vm;
+    }
+
+    /// <summary>Lets the UI dispatcher (and its debounce timers) run until the condition holds.</summary>
+    private static async Task WaitUntilAsync(Func<bool> done)
+    {
+        for (var i = 0; i < 150 && !done(); i++)
+        {
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Assert.True(done());
+    }
+
+    /// <summary>A few rack values and the EQ gains, enough to tell two racks apart.</summary>
+    private static string Rack(MainWindowViewModel vm) =>
+        $"{vm.CompThresholdDb}|{vm.CompRatio}|{vm.StereoWidth}|{vm.SaturationDriveDb}|{vm.LimiterStyle}|{vm.LimiterReleaseMs}|"
+        + string.Join(",", vm.EqBands.Select(b => $"{b.FreqHz}:{b.GainDb}"));
+
+    [AvaloniaFact]
+    public async Task Loading_a_file_sets_audio_duration_and_before_metrics_and_runs_the_preview()
+    {
+        using var vm = await LoadedVmAsync();
+
+        Assert.True(vm.HasAudio);
+        Assert.Equal("mix.wav", vm.LoadedFileName);
+        Assert.Equal(3.0, vm.DurationSecs, 1);
+        Assert.InRange(vm.Metrology.BeforeReport.IntegratedLufs, -15, -3);
+        Assert.NotEmpty(vm.WaveformPeaks!);
+        Assert.NotNull(vm.Metrology.AfterReport);
+        Assert.NotEmpty(vm.AfterSpectrumDb!);
+    }
+
+    [AvaloniaFact]
+    public async Task Eq_edit_updates_the_curve_and_reruns_the_preview()
+    {
+        using var vm = await LoadedVmAsync(amplitude: 0.1);
+        vm.UseTargetLufsLock = false;
+        vm.LimiterEnabled = false;
+        await vm.RunPreviewAnalysisCommand.ExecuteAsync(null);
+        var curveBefore = vm.EqCurve!.StereoDb.ToArray();
+        var afterBefore = vm.Metrology.AfterReport;
+
+        var band = vm.EqBands.First(b => b.FilterType == EqFilterType.Bell);
+        band.FreqHz = 440;
+        band.GainDb = 6;
+
+        Assert.NotEqual(curveBefore, vm.EqCurve!.StereoDb.ToArray());
+        await WaitUntilAsync(() => !ReferenceEquals(afterBefore, vm.Metrology.AfterReport));
+        Assert.True(vm.Metrology.AfterReport.IntegratedLufs > afterBefore.IntegratedLufs + 3);
+    }
+
+    [AvaloniaFact]
+    public async Task Auto_master_fills_the_rack_and_the_variation_slots()
+    {
+        using var vm = await LoadedVmAsync();
+        var manual = Rack(vm);
+
+        await vm.RunAutoMasterCommand.ExecuteAsync(null);
+        var mastered = Rack(vm);
+        Assert.NotEqual(manual, mastered);
+
+        vm.SwitchSnapshotSlotCommand.Execute("1");
+        Assert.True(vm.IsSlot1Active);
+        Assert.NotEqual(mastered, Rack(vm));
+        vm.SwitchSnapshotSlotCommand.Execute("0");
+        Assert.Equal(mastered, Rack(vm));
+    }
+
+    [AvaloniaFact]
+    public void Undo_and_redo_restore_the_rack()
+    {
+        using var vm = NewVm();
+        var original = vm.CompThresholdDb;
+        vm.CompThresholdDb = original - 10;
+        Assert.True(vm.CanUndo);
+
+        vm.UndoRackCommand.Execute(null);
+        Assert.Equal(original, vm.CompThresholdDb);
+        Assert.True(vm.CanRedo);
+
+        vm.RedoRackCommand.Execute(null);
+        Assert.Equal(original - 10, vm.CompThresholdDb);
+    }
+
+    [AvaloniaFact]
+    public void User_preset_is_saved_applied_and_deleted()
+    {
+        using var vm = NewVm();
+        vm.CompRatio = 5.5;
+        vm.Sessions.NewUserPresetName = "Test rack";
+        vm.SaveUserPresetCommand.Execute(null);
+        Assert.Equal("Test rack", vm.Sessions.SelectedUserPreset!.Name);
+
+        vm.CompRatio = 2;
+        vm.ApplySelectedUserPresetCommand.Execute(null);
+        Assert.Equal(5.5, vm.CompRatio);
+
+        vm.DeleteSelectedUserPresetCommand.Execute(null);
+        Assert.DoesNotContain(vm.Sessions.UserPresets, p => p.Name == "Test rack");
+        Assert.DoesNotContain(new UserPresetStore().LoadAll(), p => p.Name == "Test rack");
+    }
+
+    [AvaloniaFact]
+    public void Switching_the_language_changes_the_status_texts()
+    {
+        using var vm = NewVm();
+        var start = vm.SelectedLanguage.Code;
+        try
+        {
+            vm.SetLanguageByCode("en");
+            var english = vm.LoadedFileName;
+
+            vm.SetLanguageByCode("fr");
+            Assert.Equal("fr", vm.SelectedLanguage.Code);
+            Assert.NotEqual(english, vm.LoadedFileName);
+            Assert.Equal(vm.Loc["Status.NoFile"], vm.LoadedFileName);
+            Assert.Equal(vm.Loc.Format("Status.LanguageChanged", vm.SelectedLanguage.NativeName), vm.StatusMessage);
+        }
+        finally
+        {
+            vm.SetLanguageByCode(start);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Wav_export_uses_one_trial_export_while_pro_exports_open_the_pro_modal()
+    {
+        using var vm = await LoadedVmAsync();
+        var dir = TestEnvironment.NewFolder();
+        var trialsBefore = new OfflineTrialStateService().Refresh();
+
+        var wav = Path.Combine(dir, "master.wav");
+        await vm.ExportSingleMasterAsync(wav);
+        Assert.True(File.Exists(wav), vm.StatusMessage);
+        Assert.Equal(trialsBefore.ExportTrialsRemaining - 1, new OfflineTrialStateService().Refresh().ExportTrialsRemaining);
+        Assert.False(vm.Licensing.IsProModalOpen);
+
+        var trials = new OfflineTrialStateService().Refresh();
+        var flacHint = vm.Loc.Format("ProGate.ExportFlacTrialHint", trials.ExportTrialsRemaining, trials.ExportTrialFreeLimit, trials.TrialDaysRemaining);
+        var flac = Path.Combine(dir, "master.flac");
+        await AssertProModalAsync(vm, () => vm.ExportSingleMasterAsync(flac), flacHint, flac);
+
+        var session = Path.Combine(dir, "song.lfproj");
+        await AssertProModalAsync(vm, () => vm.SaveSessionProjectAsync(session), vm.Loc["ProGate.SessionSave"], session);
+
+        var pack = Path.Combine(dir, "pack");
+        await AssertProModalAsync(vm, () => vm.ExportDistributionPackAsync(pack), vm.Loc["ProGate.ExportPack"], pack);
+
+        vm.Album.AddAudioFiles([wav]);
+        var album = Path.Combine(dir, "album");
+        await AssertProModalAsync(vm, () => vm.Album.ExportAlbumAsync(album), vm.Loc["ProGate.AlbumBatch"], album);
+    }
+
+    private static async Task AssertProModalAsync(MainWindowViewModel vm, Func<Task> action, string reason, string output)
+    {
+        vm.Licensing.IsProModalOpen = false;
+        await action();
+        Assert.True(vm.Licensing.IsProModalOpen);
+        Assert.Equal(reason, vm.Licensing.ProModalReason);
+        Assert.False(File.Exists(output) || Directory.Exists(output));
+    }
+
+    [AvaloniaFact]
+    public async Task Session_file_saved_by_the_store_loads_back_into_the_rack()
+    {
+        var dir = TestEnvironment.NewFolder();
+        var rack = PlatformPresets.GetLocalized("en")[0].CreateBaseParams();
+        rack.CompRatio = 6.5;
+        rack.LimiterTargetLufs = -11;
+        rack.Metadata = new TrackMetadata { Title = "Session title" };
+        var path = Path.Combine(dir, "song.lfproj");
+        SessionProjectStore.Save(path, new SessionProjectDocument
+        {
+            SessionName = "Song",
+            AudioFilePath = TestEnvironment.WriteSineWav(Path.Combine(dir, "song.wav")),
+            CharacterId = "punchy",
+            Params = rack,
+        });
+
+        using var vm = NewVm();
+        await vm.LoadSessionProjectAsync(path);
+
+        Assert.True(vm.HasAudio, vm.StatusMessage);
+        Assert.Equal("song.wav", vm.LoadedFileName);
+        Assert.Equal("punchy", vm.SelectedCharacter.Id);
+        Assert.Equal(6.5, vm.CompRatio);
+        Assert.True(vm.UseTargetLufsLock);
+        Assert.Equal(-11, vm.LimiterTargetLufs);
+        Assert.Equal("Session title", vm.MetaTitle);
+    }
+}
