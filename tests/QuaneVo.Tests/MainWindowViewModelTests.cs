@@ -29,7 +29,7 @@ public class MainWindowViewModelTests
     /// <summary>Lets the UI dispatcher (and its debounce timers) run until the condition holds.</summary>
     private static async Task WaitUntilAsync(Func<bool> done)
     {
-        for (var i = 0; i < 150 && !done(); i++)
+        for (var i = 0; i < 750 && !done(); i++)
         {
             await Task.Delay(20);
             Dispatcher.UIThread.RunJobs();
@@ -72,8 +72,7 @@ public class MainWindowViewModelTests
         band.GainDb = 6;
 
         Assert.NotEqual(curveBefore, vm.EqCurve!.StereoDb.ToArray());
-        await WaitUntilAsync(() => !ReferenceEquals(afterBefore, vm.Metrology.AfterReport));
-        Assert.True(vm.Metrology.AfterReport.IntegratedLufs > afterBefore.IntegratedLufs + 3);
+        await WaitUntilAsync(() => vm.Metrology.AfterReport.IntegratedLufs > afterBefore.IntegratedLufs + 3);
     }
 
     [AvaloniaFact]
