@@ -114,7 +114,7 @@ public class NativeEngineTests
         Assert.DoesNotContain(engine.AnalyzeAiMix().Issues, i => i.Code == "ClippedSource");
 
         var clipped = engine.LoadFile(TestEnvironment.WriteSineWav(Path.Combine(dir, "clipped.wav"), amplitude: 1.6));
-        Assert.Contains(clipped.SourceInfo!.Warnings, w => w.StartsWith("Clipping"));
+        Assert.Contains(clipped.SourceInfo!.Warnings, w => w == "Clipping");
         var mix = engine.AnalyzeAiMix();
         Assert.Contains(mix.Issues, i => i.Code == "ClippedSource");
         Assert.InRange(mix.Confidence, 0.0, 1.0);

@@ -302,26 +302,13 @@ Measures analyze(const Audio& a, const SourceMeta& meta) {
         m.chorusDb = spectrumOn(averagePower(a, f0, f1), m.specHz, a.rate);
     }
 
-    char buf[160];
-    if (m.clipped) {
-        std::snprintf(buf, sizeof buf, "Clipping: %llu clipped samples in the source (peak %.2f dBFS)",
-                      (unsigned long long)m.clipped, m.samplePeak);
-        m.warnings.push_back(buf);
-    }
-    if (meta.lossy) m.warnings.push_back("Lossy source: " + meta.format + " (its coding artefacts stay in the master)");
-    if (a.rate < 44100) {
-        std::snprintf(buf, sizeof buf, "Low sample rate: %u Hz", a.rate);
-        m.warnings.push_back(buf);
-    }
-    if (meta.bitDepth > 0 && meta.bitDepth < 16) {
-        std::snprintf(buf, sizeof buf, "Low bit depth: %d-bit", meta.bitDepth);
-        m.warnings.push_back(buf);
-    }
-    if (std::max(std::fabs(m.dcL), std::fabs(m.dcR)) > 0.005) {
-        std::snprintf(buf, sizeof buf, "DC offset: L %.4f / R %.4f", m.dcL, m.dcR);
-        m.warnings.push_back(buf);
-    }
-    if (a.channels == 1) m.warnings.push_back("Mono source: both channels carry the same signal");
+    // Warnings are codes; the App shows each under its "SourceWarning.<code>" text.
+    if (m.clipped) m.warnings.push_back("Clipping");
+    if (meta.lossy) m.warnings.push_back("LossySource");
+    if (a.rate < 44100) m.warnings.push_back("LowSampleRate");
+    if (meta.bitDepth > 0 && meta.bitDepth < 16) m.warnings.push_back("LowBitDepth");
+    if (std::max(std::fabs(m.dcL), std::fabs(m.dcR)) > 0.005) m.warnings.push_back("DcOffset");
+    if (a.channels == 1) m.warnings.push_back("MonoSource");
     return m;
 }
 
