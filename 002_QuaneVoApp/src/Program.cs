@@ -69,6 +69,10 @@ internal static class Program
             builder = builder.With(new Avalonia.Win32PlatformOptions
             {
                 RenderingMode = new[] { Avalonia.Win32RenderingMode.Software },
+            }).With(new Avalonia.X11PlatformOptions
+            {
+                // The same CPU path on Linux, where the Win32 options are not read.
+                RenderingMode = new[] { Avalonia.X11RenderingMode.Software },
             });
         }
 
