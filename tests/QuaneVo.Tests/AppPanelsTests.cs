@@ -6,6 +6,7 @@
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using QuaneVo.App.Composition;
+using QuaneVo.App.Views;
 using QuaneVo.Core.Ai;
 using QuaneVo.Core.Projects;
 
@@ -17,18 +18,25 @@ public sealed class AppPanelsTests
     public void Album_rows_move_get_isrcs_and_clear()
     {
         using var vm = AppCompositionRoot.CreateMainWindowViewModel();
+        // Shown in the window, so the queue's list view takes part in the selection as for a user.
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        vm.ShowAlbumBatchViewCommand.Execute(null);
         var dir = TestEnvironment.NewFolder();
         var files = new[] { "a.wav", "b.wav", "c.wav" }
             .Select(n => TestEnvironment.WriteSineWav(Path.Combine(dir, n), seconds: 0.2))
             .ToArray();
 
         vm.Album.AddAudioFiles(files);
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal(3, vm.Album.Tracks.Count);
 
         vm.Album.SelectedTrack = vm.Album.Tracks[2];
         vm.Album.MoveSelectedUpCommand.Execute(null);
         Assert.Equal(files[2], vm.Album.Tracks[1].FilePath);
         Assert.Equal(new[] { 1, 2, 3 }, vm.Album.Tracks.Select(t => t.TrackNumber));
+        vm.Album.MoveSelectedUpCommand.Execute(null);
+        Assert.Equal(files[2], vm.Album.Tracks[0].FilePath);
 
         vm.Album.AutoAssignIsrcCommand.Execute(null);
         var isrcs = vm.Album.Tracks.Select(t => t.Isrc).ToList();
@@ -38,6 +46,7 @@ public sealed class AppPanelsTests
         vm.Album.ClearQueueCommand.Execute(null);
         Assert.Empty(vm.Album.Tracks);
         Assert.False(vm.Album.CanExportAlbum);
+        window.Close();
     }
 
     [AvaloniaFact]

@@ -42,6 +42,20 @@ public class NativeEngineTests
     }
 
     [Fact]
+    public void Target_lock_does_not_compound_the_drive_written_back_after_each_preview()
+    {
+        using var engine = new QuaneVoEngine();
+        engine.LoadFile(TestEnvironment.WriteSineWav(Path.Combine(TestEnvironment.NewFolder(), "a.wav")));
+        var p = new MasteringParams { LimiterTargetLufs = -3, LimiterCeilingDbtp = -4 };
+        var first = engine.PreviewAnalyze(p);
+        // The view model writes the applied drive back to LimiterDriveDb while the lock is on.
+        p.LimiterDriveDb = first.AppliedLimiterDriveDb;
+        var second = engine.PreviewAnalyze(p);
+        Assert.Equal(first.AppliedLimiterDriveDb, second.AppliedLimiterDriveDb, 1);
+        Assert.Equal(first.After.IntegratedLufs, second.After.IntegratedLufs, 1);
+    }
+
+    [Fact]
     public void Export_writes_a_16_bit_44k1_wav_and_a_flac_that_read_back()
     {
         var dir = TestEnvironment.NewFolder();

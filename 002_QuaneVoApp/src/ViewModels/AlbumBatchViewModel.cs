@@ -278,7 +278,10 @@ public sealed partial class AlbumBatchViewModel : ObservableObject
             return;
         }
 
+        // The list view drops its selection when a row moves, so the moved row is selected again.
+        var row = SelectedTrack;
         Tracks.Move(index, index - 1);
+        SelectedTrack = row;
         ReindexTracks();
     }
 
@@ -297,7 +300,10 @@ public sealed partial class AlbumBatchViewModel : ObservableObject
             return;
         }
 
+        // The list view drops its selection when a row moves, so the moved row is selected again.
+        var row = SelectedTrack;
         Tracks.Move(index, index + 1);
+        SelectedTrack = row;
         ReindexTracks();
     }
 

@@ -11,8 +11,8 @@
  *    next to samples within 6 dB of the sample peak.
  *  - Processing: a plain offline chain (trim, DC removal, Butterworth high-pass, RBJ biquad EQ,
  *    feed-forward compressor, mid/side width and mono maker, tanh/cubic saturation, tanh
- *    pre-clipper, gain toward the target loudness plus drive, look-ahead limiter at the ceiling and a
- *    final trim that holds the true-peak ceiling). Multiband, stem rebalance, unmask/de-harsh, the
+ *    pre-clipper, gain toward the target loudness (the drive when no target), look-ahead limiter
+ *    at the ceiling and a final trim that holds the true-peak ceiling). Multiband, stem rebalance, unmask/de-harsh, the
  *    linear-phase EQ mode, codec simulation and monitor simulation are not processed.
  *  - Playback is a device stand-in: no sound is played; the transport advances with the clock and
  *    the meters read the samples at its position (the last rendered master, the original or the

@@ -328,9 +328,10 @@ Render renderChain(const Audio& src, const Params& p) {
     out.limGr.assign(n / segLen + 1, 0.0f);
     if (p.limOn && n) {
         const Audio pre = a;
-        double drive = p.limDrive;
+        // With a target, the drive is computed here (the caller writes it back to its drive
+        // setting, so adding that setting again would compound on every preview).
         double before = p.hasTarget ? integratedLufs(pre) : -70.0;
-        if (p.hasTarget && before > -70.0) drive += p.target - before;
+        double drive = p.hasTarget && before > -70.0 ? p.target - before : p.limDrive;
         drive = std::clamp(drive, -24.0, 24.0);
         limit(a, dbToLin(drive), p, out.limGr);
         if (p.hasTarget && before > -70.0) {
