@@ -18,6 +18,8 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Avalonia.Layout;
 using QuaneVo.App.GuidedTours;
 using QuaneVo.App.Services;
 using QuaneVo.App.ViewModels;
@@ -151,6 +153,15 @@ public partial class MainWindow : Window
         }
 
         UiLanguage = code;
+        // The headers of the unselected rack tabs keep their old width when only their text
+        // changes, so each header is measured anew in the new language.
+        Dispatcher.UIThread.Post(() =>
+        {
+            foreach (var tab in RackTabs.GetVisualDescendants().OfType<Layoutable>())
+            {
+                tab.InvalidateMeasure();
+            }
+        }, DispatcherPriority.Background);
     }
 
     /// <summary>The curtain splits the before/after panes at SplitCurtainRatio of the width.</summary>
