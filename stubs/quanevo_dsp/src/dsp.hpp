@@ -77,6 +77,12 @@ struct Band {
     double freq = 1000, gain = 0, q = 0.7;
 };
 
+/// One band strip of the multiband compressor.
+struct MbBand {
+    bool enabled, solo;
+    double thr, ratio, att, rel, makeup, knee;
+};
+
 struct Params {
     double inputTrim = 0;
     bool dcRemoval = true, hpfOn = false;
@@ -84,6 +90,12 @@ struct Params {
     int hpfSlope = 1;
     bool eqOn = true;
     std::vector<Band> bands;
+    int soloBand = -1;  // index of the EQ band heard alone, -1 for none
+    double unmask = 0, deharsh = 0;
+    bool mbOn = false;
+    double mbXover[3] = {120, 900, 4800}, mbMix = 1;
+    std::array<MbBand, 4> mb{{{true, false, -20, 2, 30, 200, 0, 6}, {true, false, -20, 2, 20, 150, 0, 6},
+                              {true, false, -20, 2, 10, 100, 0, 6}, {true, false, -20, 2, 5, 80, 0, 6}}};
     bool compOn = false;
     double compThr = -24, compRatio = 3, compAtt = 10, compRel = 120, compKnee = 2, compMakeup = 0, compMix = 1,
            compRmsBlend = 1;

@@ -10,14 +10,22 @@
  *  - True peak: 4x oversampled (12-tap windowed-sinc interpolation per phase), interpolated only
  *    next to samples within 6 dB of the sample peak.
  *  - Processing: a plain offline chain (trim, DC removal, Butterworth high-pass, RBJ biquad EQ,
- *    feed-forward compressor, mid/side width and mono maker, tanh/cubic saturation, tanh
- *    pre-clipper, gain toward the target loudness (the drive when no target), look-ahead limiter
- *    at the ceiling and a final trim that holds the true-peak ceiling). Multiband, stem rebalance, unmask/de-harsh, the
- *    linear-phase EQ mode, codec simulation and monitor simulation are not processed.
+ *    unmask = static dip up to 3 dB over 200-500 Hz, de-harsh = cut up to 6 dB of the 3-8 kHz band
+ *    as it stands out from the full signal, 4-band Linkwitz-Riley multiband with a peak compressor
+ *    per band, solo and mix, feed-forward compressor, mid/side width and mono maker, tanh/cubic
+ *    saturation, tanh pre-clipper, gain toward the target loudness (the drive when no target),
+ *    look-ahead limiter at the ceiling and a final trim that holds the true-peak ceiling). A solo
+ *    EQ band replaces the EQ in previews by that band's region (band-pass at its frequency and Q,
+ *    below/above a shelf); exports ignore it. Stem rebalance, the linear-phase EQ mode, codec
+ *    simulation and the tonal monitor modes are not processed.
+ *  - Monitor modes MonoSum and Smartphone: meters and vectorscope read the mono sum (momentary
+ *    loudness scaled by its unweighted energy ratio).
  *  - Playback is a device stand-in: no sound is played; the transport advances with the clock and
  *    the meters read the samples at its position (the last rendered master, the original or the
  *    reference).
  *  - Genre guess, auto-master, reference match and mix issues are plain rules on the measurements.
+ *    Auto-master adds per genre id a few moves from its description, scaled by the intensity
+ *    (unknown ids and auto_neutral: loudness, tilt and character moves only).
  *  - Licence and revocation checks always refuse (licence-check stand-in).
  */
 #include "dsp.hpp"
@@ -55,6 +63,12 @@ struct Engine {
     double pos = 0, loopStart = 0, loopEnd = 0;
     std::chrono::steady_clock::time_point since;
     std::string device = kDeviceName;
+
+    /// True when the meters read the mono sum (MonitorMode MonoSum or Smartphone).
+    bool mono() const {
+        auto it = rack.find("monitor_mode");
+        return it != rack.end() && it->is_number() && (it->get<int>() == 1 || it->get<int>() == 2);
+    }
 
     /// The signal heard now: the reference, the original (bypass or mode 1) or the master.
     TrackPtr heard() const {
@@ -160,6 +174,35 @@ std::string fmt(const char* f, double a, double b = 0, double c = 0) {
     std::snprintf(buf, sizeof buf, f, a, b, c);
     return buf;
 }
+
+/// A genre description's moves at full intensity: up to three EQ band moves (index, Hz, dB),
+/// saturation (0 off, 1 tape, 2 tube) and drive, then (0 = off or kept) pre-clipper threshold,
+/// compressor ratio, limiter release, mono maker, width, high-pass, de-harsh, target, ceiling, rate.
+struct GenreMoves {
+    const char* id;
+    struct { int band; double hz, db; } eq[3];
+    int sat;
+    double satDb, clipDb, compRatio, releaseMs, monoHz, width, hpfHz, deharsh, target, ceiling, rate;
+};
+
+const GenreMoves kGenres[] = {
+    {"rock_grunge", {{0, 80, 1}, {1, 265, -2.5}, {3, 1830, 2}}, 2, 3, -1.5},
+    {"hard_rock_metal", {{0, 80, -1}, {1, 250, -2}}, 0, 0, -2.5, 0, 40, 0, 0, 35},
+    {"pop", {{2, 1200, 1.5}, {6, 12500, 2}}, 0, 0, 0, 2, 0, 0, 1.1},
+    {"hiphop_trap", {{0, 52, 2.5}, {1, 300, -1.5}}, 0, 0, -2.5},
+    {"techno", {{0, 60, 2}}, 0, 0, -1.5, 3, 0, 140},
+    {"house", {{0, 62, 2}}, 1, 2.5, 0, 0, 150, 0, 1.15},
+    {"trance_edm", {{1, 280, -2}, {5, 8500, 2.5}}, 0, 0, -1, 0, 0, 0, 1.25},
+    {"dnb_dubstep", {{0, 48, 2.5}, {2, 1000, 1.5}}, 0, 0, -2, 0, 30},
+    {"disco_funk", {{0, 100, 1.5}, {3, 2500, 1.5}}, 1, 2},
+    {"rnb_soul", {{0, 60, 1.5}, {3, 3000, 1}}, 2, 2},
+    {"reggae_dub", {{0, 62, 2.5}, {6, 12000, -1.5}}, 1, 2.5},
+    {"jazz_acoustic", {}, 0},
+    {"classical", {}, 0},
+    {"indie_lofi", {}, 1, 3},
+    {"podcast_voice", {{3, 3000, 1.5}}, 0, 0, 0, 3, 0, 0, 0, 78, 0.5, -16},
+    {"broadcast_ebu_r128", {}, 0, 0, 0, 0, 0, 0, 0, 0, 0, -23, -1, 48000},
+};
 
 json exportReport(const Track& before, const qv::Measures& after, const qv::Params& p, const qv::Render& r) {
     int depth = after.meta.bitDepth == 16 ? 0 : after.meta.bitDepth == 32 ? 2 : 1;
@@ -276,6 +319,7 @@ QV_EXPORT char* lf_export_master(void* h, const char* paramsJson, const char* ou
         if (!outPath || !*outPath) throw std::runtime_error("Empty output path");
         TrackPtr src = loadedSource(e);
         qv::Params p = qv::parseParams(parseJson(paramsJson));
+        p.soloBand = -1;  // a soloed EQ band is for listening only
         qv::Render r = qv::renderChain(src->audio, p);
         qv::Audio out = qv::resample(r.audio, p.targetRate);
         qv::applyFades(out, p.fadeIn, p.fadeOut, p.gap);
@@ -305,10 +349,13 @@ QV_EXPORT char* lf_auto_master_v2(void* h, const char* presetId, const char* gen
         const qv::Measures& m = src->m;
         qv::Params cur = qv::parseParams(params);
         json notes = json::array();
+        const GenreMoves* gm = nullptr;
+        for (const auto& g : kGenres) gm = genre == g.id ? &g : gm;
 
         double target = cur.hasTarget ? cur.target : -14.0;
         if (ch == "punchy") target += 1.0;
         if (ch == "transparent") target -= 1.0;
+        if (gm && gm->target < 0) target = gm->target;
         double measured = m.integrated + cur.inputTrim;
         double drive = std::clamp(target - measured, -24.0, 24.0);
         params["limiter_enabled"] = true;
@@ -325,6 +372,40 @@ QV_EXPORT char* lf_auto_master_v2(void* h, const char* presetId, const char* gen
         params["eq_enabled"] = true;
         notes.push_back(fmt("Tonal balance: slope %.1f dB/oct against %.1f, tilt %+.1f dB", slope, ref, tilt));
 
+        if (gm) {
+            // The genre's moves, scaled by the intensity, over a reset of the seven tone bands.
+            std::string note = "Genre " + genre + ":";
+            auto set = [&](bool on, const char* key, json v, const char* what) {
+                if (on) params[key] = v, note += fmt(what, v.get<double>());
+            };
+            json flat = qv::defaultBandsJson();
+            for (size_t i = 0; i < 7; ++i) bandAt(params, i)["freq_hz"] = flat[i]["freq_hz"], bandAt(params, i)["gain_db"] = 0.0;
+            for (const auto& mv : gm->eq)
+                if (mv.db != 0) {
+                    json& b = bandAt(params, size_t(mv.band));
+                    b["freq_hz"] = mv.hz, b["gain_db"] = mv.db * k, b["enabled"] = true;
+                    note += fmt(" band %.0f %+.1f dB at %.0f Hz,", mv.band + 1, mv.db * k, mv.hz);
+                }
+            params["saturation_enabled"] = gm->sat > 0, params["pre_clipper_enabled"] = gm->clipDb < 0;
+            params["compressor_enabled"] = gm->compRatio > 0, params["hpf_enabled"] = gm->hpfHz > 0;
+            params["stereo_enabled"] = gm->monoHz > 0 || gm->width > 0;
+            set(gm->sat > 0, "saturation_mode", gm->sat - 1, gm->sat == 2 ? " tube" : " tape");
+            set(gm->sat > 0, "saturation_drive_db", gm->satDb * k, " saturation %.1f dB,");
+            set(gm->clipDb < 0, "pre_clipper_threshold_db", gm->clipDb * k, " pre-clipper at %.1f dB,");
+            set(gm->compRatio > 0, "comp_threshold_db", std::round(m.rms - 4.0), " glue compressor at %.0f dB");
+            set(gm->compRatio > 0, "comp_ratio", 1.0 + (gm->compRatio - 1.0) * k, ", %.1f:1,");
+            set(gm->releaseMs > 0, "limiter_release_ms", gm->releaseMs, " limiter release %.0f ms,");
+            set(gm->monoHz > 0, "mono_maker_hz", gm->monoHz, " mono maker %.0f Hz,");
+            set(gm->width > 0, "stereo_width", 1.0 + (gm->width - 1.0) * k, " width %.2f,");
+            set(gm->hpfHz > 0, "hpf_freq_hz", gm->hpfHz, " high-pass %.0f Hz,");
+            set(true, "deharsh_amount", gm->deharsh * k, gm->deharsh > 0 ? " de-harsh %.2f," : "");
+            set(gm->target < 0, "limiter_target_lufs", gm->target, " target %.1f LUFS,");
+            set(gm->ceiling < 0, "limiter_ceiling_dbtp", gm->ceiling, " ceiling %.1f dBTP,");
+            set(gm->rate > 0, "target_sample_rate", uint32_t(gm->rate), " %.0f Hz output,");
+            if (note.back() == ':') note += " no colouring,";
+            note.back() = '.';
+            notes.push_back(note);
+        }
         if (m.clipped > 0) {
             params["input_trim_db"] = std::min(cur.inputTrim, -1.0);
             notes.push_back(fmt("Clipped source (%.0f samples): input trimmed to %.1f dB", double(m.clipped),
@@ -550,11 +631,12 @@ QV_EXPORT uint32_t lf_get_live_meters(void* h, LiveMetersNative* out) {
     if (!h || !out) return 0;
     Engine* e = E(h);
     TrackPtr t, src, ref;
+    bool mono;
     {
         std::lock_guard<std::mutex> g(e->mu);
         e->advance();
         t = e->heard();
-        src = e->source, ref = e->reference;
+        src = e->source, ref = e->reference, mono = e->mono();
         *out = LiveMetersNative{};
         out->isPlaying = e->playing;
         out->isBypassed = e->bypass;
@@ -568,19 +650,26 @@ QV_EXPORT uint32_t lf_get_live_meters(void* h, LiveMetersNative* out) {
     size_t at = std::min(a.frames(), size_t(out->positionSecs * a.rate));
     size_t from50 = at > a.rate / 20 ? at - a.rate / 20 : 0, from400 = at > a.rate * 2 / 5 ? at - a.rate * 2 / 5 : 0;
     if (at == from50) at = std::min(a.frames(), from50 + a.rate / 20);
+    qv::Audio w;  // the last 50 ms, summed to mono in a mono monitor mode
+    w.rate = a.rate;
+    w.l.assign(a.l.begin() + long(from50), a.l.begin() + long(at));
+    w.r.assign(a.r.begin() + long(from50), a.r.begin() + long(at));
+    for (size_t i = 0; mono && i < w.frames(); ++i) w.l[i] = w.r[i] = 0.5f * (w.l[i] + w.r[i]);
     float pl = 0, pr = 0;
     double sll = 0, srr = 0, slr = 0;
-    for (size_t i = from50; i < at; ++i) pl = std::max(pl, std::fabs(a.l[i])), pr = std::max(pr, std::fabs(a.r[i]));
+    for (size_t i = 0; i < w.frames(); ++i) pl = std::max(pl, std::fabs(w.l[i])), pr = std::max(pr, std::fabs(w.r[i]));
     for (size_t i = from400; i < at; ++i) sll += a.l[i] * a.l[i], srr += a.r[i] * a.r[i], slr += a.l[i] * a.r[i];
     float g = out->loudnessMatchGainDb;
     out->peakLeftDb = float(qv::toDb(pl)) + g;
     out->peakRightDb = float(qv::toDb(pr)) + g;
-    out->liveTruePeakDb = float(qv::toDb(qv::truePeakLin(a, from50, at))) + g;
-    out->stereoCorrelation = sll > 0 && srr > 0 ? float(slr / std::sqrt(sll * srr)) : 1.0f;
+    out->liveTruePeakDb = float(qv::toDb(qv::truePeakLin(w, 0, w.frames()))) + g;
+    out->stereoCorrelation = sll > 0 && srr > 0 && !mono ? float(slr / std::sqrt(sll * srr)) : 1.0f;
     size_t seg = size_t(out->positionSecs * 10.0);
     double ms = 0;
     int cnt = 0;
     for (size_t k = seg >= 3 ? seg - 3 : 0; k <= seg && k < t->m.seg.size(); ++k) ms += t->m.seg[k], ++cnt;
+    // Mono sum: the stereo loudness scaled by the (unweighted) energy ratio of the mono sum.
+    if (mono && sll + srr > 0) ms *= (sll + srr + 2 * slr) / (2 * (sll + srr));
     out->momentaryLufs = float(cnt ? qv::lufsOf(ms / cnt) : -70.0) + g;
     if (seg < t->compGr.size()) out->compGrDb = t->compGr[seg];
     if (seg < t->limGr.size()) out->limiterGrDb = t->limGr[seg];
@@ -592,16 +681,18 @@ QV_EXPORT uint32_t lf_get_vectorscope_samples(void* h, float* outLr, uint32_t ma
     Engine* e = E(h);
     TrackPtr t;
     double pos;
+    bool mono;
     {
         std::lock_guard<std::mutex> g(e->mu);
         e->advance();
         t = e->heard();
-        pos = e->pos;
+        pos = e->pos, mono = e->mono();
     }
     if (!t) return 0;
     const qv::Audio& a = t->audio;
     size_t at = std::min(a.frames(), size_t(pos * a.rate)), n = std::min<size_t>(maxPoints, a.frames() - at);
     for (size_t i = 0; i < n; ++i) outLr[2 * i] = a.l[at + i], outLr[2 * i + 1] = a.r[at + i];
+    for (size_t i = 0; mono && i < n; ++i) outLr[2 * i] = outLr[2 * i + 1] = 0.5f * (outLr[2 * i] + outLr[2 * i + 1]);
     return uint32_t(n);
 }
 

@@ -1,9 +1,10 @@
 /*
  * Stand-in for the native DSP library quanevo_dsp: the mastering chain and file input/output.
  * Reads the MasteringParams JSON (snake_case, enums as numbers, missing fields at their defaults),
- * designs the EQ biquads and their curve, runs the plain chain (trim, DC removal, high-pass, EQ,
- * compressor, stereo width and mono maker, saturation, pre-clipper, loudness gain and look-ahead
- * limiter), resamples, fades, dithers and writes WAV or FLAC with tags through libsndfile.
+ * designs the EQ biquads and their curve, runs the plain chain (trim, DC removal, high-pass, EQ or
+ * a solo band, unmask, de-harsh, multiband, compressor, stereo width and mono maker, saturation,
+ * pre-clipper, loudness gain and look-ahead limiter), resamples, fades, dithers and writes WAV or
+ * FLAC with tags through libsndfile.
  */
 #include "dsp.hpp"
 
@@ -33,7 +34,7 @@ bool flag(const json& j, const char* k, bool d) {
 
 double dbToLin(double db) { return std::pow(10.0, db / 20.0); }
 
-/// One RBJ-cookbook section of the given kind ("peak", "low", "high", "lp", "hp", "notch").
+/// One RBJ-cookbook section ("peak", "low", "high", "lp", "hp", "bp", "ap", "notch").
 Biquad design(const char* kind, double f, double gainDb, double q, double rate) {
     f = std::clamp(f, 5.0, 0.49 * rate);
     q = std::clamp(q, 0.1, 30.0);
@@ -53,6 +54,10 @@ Biquad design(const char* kind, double f, double gainDb, double q, double rate) 
         b0 = (1 - c) / 2, b1 = 1 - c, b2 = (1 - c) / 2, a0 = 1 + al, a1 = -2 * c, a2 = 1 - al;
     } else if (k == "hp") {
         b0 = (1 + c) / 2, b1 = -(1 + c), b2 = (1 + c) / 2, a0 = 1 + al, a1 = -2 * c, a2 = 1 - al;
+    } else if (k == "bp") {  // 0 dB at the centre
+        b0 = al, b1 = 0, b2 = -al, a0 = 1 + al, a1 = -2 * c, a2 = 1 - al;
+    } else if (k == "ap") {
+        b0 = 1 - al, b1 = -2 * c, b2 = 1 + al, a0 = 1 + al, a1 = -2 * c, a2 = 1 - al;
     } else {  // notch
         b0 = 1, b1 = -2 * c, b2 = 1, a0 = 1 + al, a1 = -2 * c, a2 = 1 - al;
     }
@@ -85,12 +90,89 @@ std::vector<Biquad> bandSections(const Band& b, double rate) {
     }
 }
 
+/// A band's region heard alone: below a low / above a high shelf, a pass band's own filter, else
+/// a band-pass at its frequency and Q.
+std::vector<Biquad> soloSections(const Band& b, double rate) {
+    if (b.type == 0 || b.type == 2) return {design(b.type ? "hp" : "lp", b.freq, 0, b.q, rate)};
+    if (b.type == 3 || b.type == 4) return bandSections(b, rate);
+    return {design("bp", b.freq, 0, b.q, rate)};
+}
+
 double magnitudeDb(const std::vector<Biquad>& secs, double f, double rate) {
     std::complex<double> z1 = std::polar(1.0, -2.0 * kPi * std::min(f, 0.499 * rate) / rate), z2 = z1 * z1;
     double db = 0;
     for (const auto& s : secs)
         db += 20.0 * std::log10(std::max(1e-9, std::abs((s.b0 + s.b1 * z1 + s.b2 * z2) / (1.0 + s.a1 * z1 + s.a2 * z2))));
     return db;
+}
+
+/// Compressor curve: the gain change in dB (<= 0) `over` dB above the threshold, soft knee in dB.
+double compCurve(double over, double ratio, double knee) {
+    if (2 * over > knee) return (1 / ratio - 1) * over;
+    if (knee > 0 && 2 * over > -knee) return (1 / ratio - 1) * (over + knee / 2) * (over + knee / 2) / (2 * knee);
+    return 0;
+}
+
+/// One-pole attack/release smoothing of a gain change in dB.
+struct Smoother {
+    double att, rel, env = 0;
+    Smoother(double attMs, double relMs, double rate)
+        : att(std::exp(-1.0 / (std::max(0.1, attMs) * 1e-3 * rate))), rel(std::exp(-1.0 / (std::max(1.0, relMs) * 1e-3 * rate))) {}
+    double run(double gr) { return env = gr < env ? att * env + (1 - att) * gr : rel * env + (1 - rel) * gr; }
+};
+
+/// Multiband: Linkwitz-Riley 4th-order crossovers (low bands through the top crossover's allpass,
+/// high bands through the bottom one's, so they sum flat), a linked peak compressor per enabled
+/// band, solo, and the wet/dry mix taken per band so dry and wet stay in phase.
+void multiband(Audio& a, const Params& p) {
+    double rate = a.rate, f[3];
+    for (int i = 0; i < 3; ++i) f[i] = std::clamp(p.mbXover[i], 20.0, 0.45 * rate);
+    std::sort(f, f + 3);
+    using LR = std::array<Biquad, 2>;
+    auto lr = [&](const char* k, double fc) { Biquad s = design(k, fc, 0, std::sqrt(0.5), rate); return LR{s, s}; };
+    auto run = [](LR& s, double x) { return s[1].run(s[0].run(x)); };
+    struct Split { LR lo, hi, lo1, hi1, lo3, hi3; Biquad ap1, ap3; };
+    Split proto{lr("lp", f[1]), lr("hp", f[1]), lr("lp", f[0]), lr("hp", f[0]), lr("lp", f[2]), lr("hp", f[2]),
+                design("ap", f[0], 0, std::sqrt(0.5), rate), design("ap", f[2], 0, std::sqrt(0.5), rate)};
+    Split sp[2] = {proto, proto};
+    std::vector<Smoother> sm;
+    bool anySolo = false;
+    for (const auto& b : p.mb) sm.emplace_back(b.att, b.rel, rate), anySolo |= b.solo;
+    double mix = std::clamp(p.mbMix, 0.0, 1.0), x[2][4];
+    for (size_t i = 0; i < a.frames(); ++i) {
+        for (int c = 0; c < 2; ++c) {
+            Split& s = sp[c];
+            double v = c ? a.r[i] : a.l[i], lo = s.ap3.run(run(s.lo, v)), hi = s.ap1.run(run(s.hi, v));
+            x[c][0] = run(s.lo1, lo), x[c][1] = run(s.hi1, lo), x[c][2] = run(s.lo3, hi), x[c][3] = run(s.hi3, hi);
+        }
+        double l = 0, r = 0;
+        for (int k = 0; k < 4; ++k) {
+            const MbBand& b = p.mb[k];
+            double g = 1;
+            if (b.enabled) {
+                double level = 8.6858896 * std::log(std::max(1e-6, std::max(std::fabs(x[0][k]), std::fabs(x[1][k]))));
+                g = std::exp(0.1151293 * (sm[k].run(compCurve(level - b.thr, std::max(1.0, b.ratio), std::max(0.0, b.knee))) + b.makeup));
+            }
+            double w = anySolo && !b.solo ? 0.0 : mix * g + (1 - mix);
+            l += w * x[0][k], r += w * x[1][k];
+        }
+        a.l[i] = float(l), a.r[i] = float(r);
+    }
+}
+
+/// De-harsh: the 3-8 kHz band (band-pass at 4.9 kHz) is cut by up to 6 dB times the amount as it
+/// rises above 12 dB under the full signal (10 ms mean-square envelopes).
+void deharsh(Audio& a, double amount) {
+    Biquad proto = design("bp", 4900, 0, 1.0, a.rate), bl = proto, br = proto;
+    double avg = std::exp(-1.0 / (0.01 * a.rate)), band = 0, full = 0;
+    for (size_t i = 0; i < a.frames(); ++i) {
+        double l = a.l[i], r = a.r[i], hl = bl.run(l), hr = br.run(r);
+        band = avg * band + (1 - avg) * 0.5 * (hl * hl + hr * hr);
+        full = avg * full + (1 - avg) * 0.5 * (l * l + r * r);
+        double over = 4.3429448 * std::log((band + 1e-12) / (full + 1e-12)) + 12.0;
+        double g = std::exp(-0.1151293 * amount * std::clamp(over, 0.0, 6.0)) - 1.0;  // x + (g-1) bp(x): a bell of gain g
+        a.l[i] = float(l + g * hl), a.r[i] = float(r + g * hr);
+    }
 }
 
 void runSections(std::vector<Biquad> secs, std::vector<float>& x) {
@@ -177,6 +259,23 @@ Params parseParams(const json& in) {
         x.q = num(b, "q", 0.7);
         p.bands.push_back(x);
     }
+    auto solo = j.find("solo_eq_band");
+    if (solo != j.end() && solo->is_number()) p.soloBand = int(solo->get<double>());
+    p.unmask = std::clamp(num(j, "unmask_amount", 0), 0.0, 1.0);
+    p.deharsh = std::clamp(num(j, "deharsh_amount", 0), 0.0, 1.0);
+    auto mi = j.find("multiband");
+    const json mb = mi != j.end() && mi->is_object() ? *mi : json::object(), xo = mb.value("crossover_hz", json()),
+               bs = mb.value("bands", json());
+    p.mbOn = flag(mb, "enabled", false);
+    p.mbMix = num(mb, "mix", 1);
+    for (size_t i = 0; i < 3 && xo.is_array() && i < xo.size(); ++i) p.mbXover[i] = xo[i].is_number() ? xo[i].get<double>() : p.mbXover[i];
+    for (size_t i = 0; i < 4 && bs.is_array() && i < bs.size(); ++i) {
+        const json& b = bs[i];
+        MbBand& x = p.mb[i];
+        if (b.is_object())
+            x = {flag(b, "enabled", true), flag(b, "solo", false), num(b, "threshold_db", x.thr), num(b, "ratio", x.ratio),
+                 num(b, "attack_ms", x.att), num(b, "release_ms", x.rel), num(b, "makeup_db", 0), num(b, "knee_db", 6)};
+    }
     p.compOn = flag(j, "compressor_enabled", false);
     p.compThr = num(j, "comp_threshold_db", -24);
     p.compRatio = num(j, "comp_ratio", 3);
@@ -258,10 +357,13 @@ Render renderChain(const Audio& src, const Params& p) {
     }
     if (p.hpfOn) runStereo(passFilter("hp", p.hpfHz, p.hpfSlope, 0.7071, rate), a.l, a.r);
 
+    // A solo band replaces the EQ by its region alone.
+    bool solo = p.soloBand >= 0 && size_t(p.soloBand) < p.bands.size();
+    if (solo) runStereo(soloSections(p.bands[size_t(p.soloBand)], rate), a.l, a.r);
     for (const auto& b : p.bands) {
         // A flat shelf, bell or tilt is the identity, so it is skipped.
         bool flat = (b.type <= 2 || b.type == 5) && std::fabs(b.gain) < 0.01;
-        if (!p.eqOn || !b.enabled || flat) continue;
+        if (solo || !p.eqOn || !b.enabled || flat) continue;
         auto secs = bandSections(b, rate);
         if (b.mode == 0) runStereo(secs, a.l, a.r);
         if (b.mode == 3) runSections(secs, a.l);
@@ -274,21 +376,22 @@ Render renderChain(const Audio& src, const Params& p) {
         }
     }
 
+    // Unmask: a static dip of up to 3 dB over 200-500 Hz.
+    if (p.unmask > 0) runStereo({design("peak", 316, -3.0 * p.unmask, 1.0, rate)}, a.l, a.r);
+    if (p.deharsh > 0) deharsh(a, p.deharsh);
+    if (p.mbOn && n) multiband(a, p);
+
     size_t segLen = std::max<size_t>(1, a.rate / 10);
     out.compGr.assign(n / segLen + 1, 0.0f);
     if (p.compOn) {
-        double att = std::exp(-1.0 / (std::max(0.1, p.compAtt) * 1e-3 * rate));
-        double rel = std::exp(-1.0 / (std::max(1.0, p.compRel) * 1e-3 * rate));
-        double avg = std::exp(-1.0 / (0.02 * rate)), ms = 0, env = 0, ratio = std::max(1.0, p.compRatio);
+        Smoother sm(p.compAtt, p.compRel, rate);
+        double avg = std::exp(-1.0 / (0.02 * rate)), ms = 0, ratio = std::max(1.0, p.compRatio);
         double knee = std::max(0.0, p.compKnee), blend = std::clamp(p.compRmsBlend, 0.0, 1.0), mix = std::clamp(p.compMix, 0.0, 1.0);
         for (size_t i = 0; i < n; ++i) {
             double l = a.l[i], r = a.r[i];
             ms = avg * ms + (1 - avg) * 0.5 * (l * l + r * r);
             double level = toDb((1 - blend) * std::max(std::fabs(l), std::fabs(r)) + blend * std::sqrt(ms));
-            double over = level - p.compThr, gr = 0;
-            if (2 * over > knee) gr = (1 / ratio - 1) * over;
-            else if (knee > 0 && 2 * over > -knee) gr = (1 / ratio - 1) * (over + knee / 2) * (over + knee / 2) / (2 * knee);
-            env = gr < env ? att * env + (1 - att) * gr : rel * env + (1 - rel) * gr;
+            double env = sm.run(compCurve(level - p.compThr, ratio, knee));
             double g = mix * dbToLin(env + p.compMakeup) + (1 - mix);
             a.l[i] = float(l * g), a.r[i] = float(r * g);
             out.compGr[i / segLen] = std::max(out.compGr[i / segLen], float(-env));
