@@ -64,6 +64,8 @@ public class MainWindowViewModelTests
         vm.UseTargetLufsLock = false;
         vm.LimiterEnabled = false;
         await vm.RunPreviewAnalysisCommand.ExecuteAsync(null);
+        // A preview still running with the load's louder rack may win over the one just asked for.
+        await WaitUntilAsync(() => vm.Metrology.AfterReport.IntegratedLufs < vm.Metrology.BeforeReport.IntegratedLufs + 3);
         var curveBefore = vm.EqCurve!.StereoDb.ToArray();
         var afterBefore = vm.Metrology.AfterReport;
 
