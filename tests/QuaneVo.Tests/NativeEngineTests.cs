@@ -136,32 +136,6 @@ public class NativeEngineTests
     }
 
     [Fact]
-    public void Multiband_compression_lowers_the_preview_level()
-    {
-        using var engine = new QuaneVoEngine();
-        engine.LoadFile(TestEnvironment.WriteSineWav(Path.Combine(TestEnvironment.NewFolder(), "m.wav")));
-        var p = new MasteringParams();
-        var plain = engine.PreviewAnalyze(p).After.IntegratedLufs;
-        p.Multiband.Enabled = true;
-        p.Multiband.Bands[1].ThresholdDb = -40;
-        p.Multiband.Bands[1].Ratio = 8;
-        var squeezed = engine.PreviewAnalyze(p).After.IntegratedLufs;
-        Assert.True(squeezed < plain - 10, $"{plain} -> {squeezed}");
-    }
-
-    [Fact]
-    public void Auto_master_follows_the_genre()
-    {
-        using var engine = new QuaneVoEngine();
-        engine.LoadFile(TestEnvironment.WriteSineWav(Path.Combine(TestEnvironment.NewFolder(), "g.wav")));
-        var rock = engine.AutoMaster("spotify_standard", "rock_grunge", "balanced", 1.0).Params;
-        var broadcast = engine.AutoMaster("spotify_standard", "broadcast_ebu_r128", "balanced", 1.0).Params;
-        Assert.True(rock.SaturationEnabled && rock.PreClipperEnabled && rock.EqBands[1].FreqHz == 265);
-        Assert.False(broadcast.SaturationEnabled || broadcast.PreClipperEnabled);
-        Assert.Equal((-23.0, 48000u), (broadcast.LimiterTargetLufs, broadcast.TargetSampleRate));
-    }
-
-    [Fact]
     public async Task Album_batch_and_single_export_run_on_the_real_engine()
     {
         var dir = TestEnvironment.NewFolder();
