@@ -2,9 +2,6 @@
  * One band of the parametric EQ as the rack and the spectrum control see it. It is built from an
  * EqBandConfig, edited through observable properties, and read back with ToConfig. Every edit calls
  * the change callback the main view model passes in, except while LoadFrom copies a config in.
- * The dynamic-EQ fields (DynamicEnabled, DynamicThresholdDb, DynamicRangeDb) are set by the Mix
- * Doctor fixes and drawn by the spectrum control; EqBandConfig carries no such fields, so they stay
- * in the view model.
  */
 using System;
 using System.Globalization;
@@ -62,6 +59,9 @@ public sealed partial class EqBandViewModel : ObservableObject
             FreqHz = config.FreqHz;
             GainDb = config.GainDb;
             Q = config.Q;
+            DynamicEnabled = config.DynamicEnabled;
+            DynamicThresholdDb = config.DynamicThresholdDb;
+            DynamicRangeDb = config.DynamicRangeDb;
         }
         finally
         {
@@ -79,6 +79,9 @@ public sealed partial class EqBandViewModel : ObservableObject
         FreqHz = FreqHz,
         GainDb = GainDb,
         Q = Q,
+        DynamicEnabled = DynamicEnabled,
+        DynamicThresholdDb = DynamicThresholdDb,
+        DynamicRangeDb = DynamicRangeDb,
     };
 
     /// <summary>Re-announces the formatted text, for example after a language switch.</summary>

@@ -105,6 +105,13 @@ public sealed class EqBandConfig
     public double FreqHz { get; set; } = 1000.0;
     public double GainDb { get; set; }
     public double Q { get; set; } = 0.7;
+    /// <summary>
+    /// Dynamic band: the gain moves from <see cref="GainDb"/> toward GainDb + DynamicRangeDb as the
+    /// level in the band rises above DynamicThresholdDb.
+    /// </summary>
+    public bool DynamicEnabled { get; set; }
+    public double DynamicThresholdDb { get; set; } = -18.0;
+    public double DynamicRangeDb { get; set; }
 
     /// <summary>
     /// The eight flat bands matching the App's default labels: Low, Mud, Mid, Presence, De-Harsh,

@@ -75,6 +75,8 @@ struct Band {
     bool enabled = true;
     int type = 1, mode = 0, slope = 0;  // EqFilterType, ChannelMode, FilterSlope
     double freq = 1000, gain = 0, q = 0.7;
+    bool dynamic = false;
+    double dynThreshold = -18, dynRange = 0;
 };
 
 /// One band strip of the multiband compressor.

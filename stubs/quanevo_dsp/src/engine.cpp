@@ -16,8 +16,11 @@
  *    saturation, tanh pre-clipper, gain toward the target loudness (the drive when no target),
  *    look-ahead limiter at the ceiling and a final trim that holds the true-peak ceiling). A solo
  *    EQ band replaces the EQ in previews by that band's region (band-pass at its frequency and Q,
- *    below/above a shelf); exports ignore it. Stem rebalance, the linear-phase EQ mode, codec
- *    simulation and the tonal monitor modes are not processed.
+ *    below/above a shelf); exports ignore it. A dynamic EQ band moves its gain toward gain + range
+ *    dB for dB as its band-passed level (10 ms envelope) rises above its threshold. Not processed:
+ *    stem rebalance, the linear-phase EQ mode, EQ anti-cramping, the compressor's sidechain HPF,
+ *    auto release and stereo link, the pre-clipper knee, the limiter's oversampling, style and
+ *    stereo link, codec simulation and the tonal monitor modes.
  *  - Monitor modes MonoSum and Smartphone: meters and vectorscope read the mono sum (momentary
  *    loudness scaled by its unweighted energy ratio).
  *  - Playback is a device stand-in: no sound is played; the transport advances with the clock and

@@ -1,10 +1,10 @@
 /*
  * Stand-in for the native DSP library quanevo_dsp: the mastering chain and file input/output.
  * Reads the MasteringParams JSON (snake_case, enums as numbers, missing fields at their defaults),
- * designs the EQ biquads and their curve, runs the plain chain (trim, DC removal, high-pass, EQ or
- * a solo band, unmask, de-harsh, multiband, compressor, stereo width and mono maker, saturation,
- * pre-clipper, loudness gain and look-ahead limiter), resamples, fades, dithers and writes WAV or
- * FLAC with tags through libsndfile.
+ * designs the EQ biquads and their curve, runs the plain chain (trim, DC removal, high-pass, EQ with
+ * its dynamic bands or a solo band, unmask, de-harsh, multiband, compressor, stereo width and mono
+ * maker, saturation, pre-clipper, loudness gain and look-ahead limiter), resamples, fades, dithers
+ * and writes WAV or FLAC with tags through libsndfile.
  */
 #include "dsp.hpp"
 
@@ -14,6 +14,7 @@
 #include <cmath>
 #include <complex>
 #include <deque>
+#include <initializer_list>
 #include <stdexcept>
 
 namespace qv {
@@ -175,6 +176,25 @@ void deharsh(Audio& a, double amount) {
     }
 }
 
+/// Dynamic EQ band: the band-passed signal (at the band's frequency and Q) is raised or cut by up
+/// to the band's range, dB for dB as its level (10 ms mean-square envelope over the given channels)
+/// rises above the threshold.
+void dynamicBand(std::initializer_list<std::vector<float>*> chans, const Band& b, double rate) {
+    std::vector<Biquad> bp(chans.size(), design("bp", b.freq, 0, b.q, rate));
+    std::vector<double> x(chans.size());
+    double avg = std::exp(-1.0 / (0.01 * rate)), ms = 0;
+    for (size_t i = 0; i < (*chans.begin())->size(); ++i) {
+        size_t k = 0;
+        double sum = 0;
+        for (auto* c : chans) x[k] = bp[k].run((*c)[i]), sum += x[k] * x[k], ++k;
+        ms = avg * ms + (1 - avg) * sum / double(chans.size());
+        double moved = std::min(std::max(0.0, 4.3429448 * std::log(ms + 1e-12) - b.dynThreshold), std::fabs(b.dynRange));
+        double g = dbToLin(b.dynRange < 0 ? -moved : moved) - 1.0;  // x + (g-1) bp(x): a bell of gain g
+        k = 0;
+        for (auto* c : chans) (*c)[i] = float((*c)[i] + g * x[k++]);
+    }
+}
+
 void runSections(std::vector<Biquad> secs, std::vector<float>& x) {
     for (auto& s : secs)
         for (float& v : x) v = float(s.run(v));
@@ -257,6 +277,9 @@ Params parseParams(const json& in) {
         x.freq = num(b, "freq_hz", 1000);
         x.gain = num(b, "gain_db", 0);
         x.q = num(b, "q", 0.7);
+        x.dynamic = flag(b, "dynamic_enabled", false);
+        x.dynThreshold = num(b, "dynamic_threshold_db", -18);
+        x.dynRange = num(b, "dynamic_range_db", 0);
         p.bands.push_back(x);
     }
     auto solo = j.find("solo_eq_band");
@@ -363,15 +386,20 @@ Render renderChain(const Audio& src, const Params& p) {
     for (const auto& b : p.bands) {
         // A flat shelf, bell or tilt is the identity, so it is skipped.
         bool flat = (b.type <= 2 || b.type == 5) && std::fabs(b.gain) < 0.01;
-        if (solo || !p.eqOn || !b.enabled || flat) continue;
+        bool dyn = b.dynamic && std::fabs(b.dynRange) >= 0.01;
+        if (solo || !p.eqOn || !b.enabled || (flat && !dyn)) continue;
         auto secs = bandSections(b, rate);
         if (b.mode == 0) runStereo(secs, a.l, a.r);
-        if (b.mode == 3) runSections(secs, a.l);
-        if (b.mode == 4) runSections(secs, a.r);
+        if (b.mode == 0 && dyn) dynamicBand({&a.l, &a.r}, b, rate);
+        if (b.mode == 3 || b.mode == 4) {
+            runSections(secs, b.mode == 3 ? a.l : a.r);
+            if (dyn) dynamicBand({b.mode == 3 ? &a.l : &a.r}, b, rate);
+        }
         if (b.mode == 1 || b.mode == 2) {
             std::vector<float> m(n), s(n);
             for (size_t i = 0; i < n; ++i) m[i] = 0.5f * (a.l[i] + a.r[i]), s[i] = 0.5f * (a.l[i] - a.r[i]);
             runSections(secs, b.mode == 1 ? m : s);
+            if (dyn) dynamicBand({b.mode == 1 ? &m : &s}, b, rate);
             for (size_t i = 0; i < n; ++i) a.l[i] = m[i] + s[i], a.r[i] = m[i] - s[i];
         }
     }
