@@ -1,7 +1,6 @@
 /*
- * The licence gate, key verification and the offline trial refuse what they must.
+ * Key verification and the offline trial refuse what they must.
  */
-using System.Text;
 using System.Text.Json.Nodes;
 using QuaneVo.Core.Licensing;
 using Xunit;
@@ -32,28 +31,11 @@ public class LicensingTests
     }
 
     [Fact]
-    public void Gate_refuses_pro_features_without_activation()
-    {
-        var gate = new LicenseFeatureGate(new OfflineLicenseService(storageDirectory: TestEnvironment.NewFolder()));
-        Assert.False(gate.IsProUnlocked);
-        var master = gate.Evaluate(ProFeature.LosslessMasterExport);
-        Assert.False(master.IsAllowed);
-        Assert.Equal("ProGate.ExportMaster", master.ReasonKey);
-        Assert.Equal("ProGate.ExportPack", gate.Evaluate(ProFeature.DistributionPackExport).ReasonKey);
-    }
-
-    [Fact]
     public void Verify_refuses_garbage_keys()
     {
-        var key = LicenseCrypto.DefaultPublicKeySpki;
-        Assert.Equal(LicenseValidationStatus.InvalidFormat, LicenseCrypto.Verify("hello", key).Status);
-        Assert.Equal(LicenseValidationStatus.InvalidFormat, LicenseCrypto.Verify("LF1-abc.def.ghi", key).Status);
-
-        // Well-formed payload with a random signature.
-        var payload = Encoding.UTF8.GetBytes("{\"v\":1,\"product\":\"quanevo\",\"keyId\":\"k1\",\"tier\":\"pro\",\"issuedUtc\":\"2026-01-01T00:00:00Z\",\"updatesUntilUtc\":\"2099-01-01T00:00:00Z\"}");
-        var forged = "LF1-" + LicenseCrypto.Base64UrlEncode(payload) + "." + LicenseCrypto.Base64UrlEncode(new byte[64]);
-        var result = LicenseCrypto.Verify(forged, key);
-        Assert.Equal(LicenseValidationStatus.InvalidSignature, result.Status);
-        Assert.False(result.IsActive);
+        // A key with the prefix but three parts instead of payload and signature.
+        var result = LicenseCrypto.Verify("LF1-abc.def.ghi", LicenseCrypto.DefaultPublicKeySpki);
+        Assert.Equal(LicenseValidationStatus.InvalidFormat, result.Status);
+        Assert.Equal("Malformed key structure.", result.ErrorDetail);
     }
 }

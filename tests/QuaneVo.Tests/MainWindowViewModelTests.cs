@@ -1,7 +1,9 @@
 /*
  * Jobs of the main window view model, driven through the model the composition root builds, on WAV
- * files the tests write: loading a file, EQ edits, auto-master and its variation slots, undo and
- * redo, user presets, the language switch, export gating and loading a session project.
+ * files the tests write: loading a file, the reference track, transport, listening and monitoring,
+ * audio devices, live meters, EQ edits, auto-master and its variation slots, the AI genre, the mix
+ * doctor, undo and redo, user presets, the language switch and what's new, the split view, the
+ * saved toggles, export gating and loading a session project.
  */
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -11,6 +13,7 @@ using QuaneVo.Core.Licensing;
 using QuaneVo.Core.Models;
 using QuaneVo.Core.Presets;
 using QuaneVo.Core.Projects;
+using QuaneVo.Core.ReleaseNotes;
 
 namespace QuaneVo.Tests;
 
@@ -58,6 +61,110 @@ public class MainWindowViewModelTests
     }
 
     [AvaloniaFact]
+    public async Task Reference_is_loaded_listened_matched_and_cleared()
+    {
+        using var vm = await LoadedVmAsync(amplitude: 0.1);
+        var reference = TestEnvironment.WriteSineWav(Path.Combine(TestEnvironment.NewFolder(), "ref.wav"), amplitude: 0.9);
+        await vm.LoadReferenceFileAsync(reference);
+        Assert.True(vm.HasReference, vm.StatusMessage);
+        vm.IsListeningReference = true;
+        Assert.True(vm.IsListeningReference);
+        var target = vm.LimiterTargetLufs;
+        var after = vm.Metrology.AfterReport;
+
+        vm.ReferenceMatchAmount = 1.0;
+        await vm.RunReferenceMatchCommand.ExecuteAsync(null);
+        Assert.NotEqual(target, vm.LimiterTargetLufs);
+        Assert.NotSame(after, vm.Metrology.AfterReport);
+
+        vm.ClearReferenceCommand.Execute(null);
+        Assert.False(vm.HasReference);
+        Assert.False(vm.IsListeningReference);
+        Assert.Null(vm.ReferenceSpectrumDb);
+    }
+
+    [AvaloniaFact]
+    public async Task Transport_plays_seeks_loops_and_stops()
+    {
+        using var vm = await LoadedVmAsync();
+        vm.TogglePlayPauseCommand.Execute(null);
+        await WaitUntilAsync(() => vm.PositionRatio > 0.05);
+
+        vm.SeekRatio(0.7);
+        Assert.Equal(0.7, vm.PositionRatio);
+        vm.SetLoopRange(0.2, 0.4);
+        vm.SeekRatio(0.3);
+        await Task.Delay(900);
+        await WaitUntilAsync(() => vm.PositionRatio is >= 0.2 and <= 0.41);
+        Assert.True(vm.IsPlaying);
+
+        vm.LoopChorusCommand.Execute(null);
+        Assert.True(vm.LoopEnabled);
+        Assert.Equal((vm.ChorusStartRatio, vm.ChorusEndRatio), (vm.LoopStartRatio, vm.LoopEndRatio));
+
+        vm.StopPlaybackCommand.Execute(null);
+        Assert.False(vm.IsPlaying);
+        Assert.Equal(0, vm.PositionRatio);
+    }
+
+    [AvaloniaFact]
+    public async Task Listening_modes_loudness_match_monitor_and_codec_follow_the_buttons()
+    {
+        using var vm = await LoadedVmAsync(amplitude: 0.1);
+        vm.ListenOriginalCommand.Execute(null);
+        Assert.True(vm.IsBypassed);
+        vm.ListenMasterCommand.Execute(null);
+        Assert.False(vm.IsBypassed);
+        vm.ToggleAbModeCommand.Execute(null);
+        Assert.True(vm.IsBypassed);
+
+        vm.IsLoudnessMatched = true;
+        vm.UseTargetLufsLock = false;
+        await vm.RunPreviewAnalysisCommand.ExecuteAsync(null);
+        var match = vm.Metrology.LoudnessMatchText;
+        vm.InputTrimDb = 6;
+        await WaitUntilAsync(() => vm.Metrology.LoudnessMatchText != match);
+
+        vm.ToggleMonoMonitorCommand.Execute(null);
+        Assert.Equal(MonitorMode.MonoSum, vm.MonitorMode);
+        vm.MonitorMode = MonitorMode.CarStereo;
+        Assert.Equal(vm.Loc.Format("Status.MonitorChanged", "CarStereo"), vm.StatusMessage);
+
+        vm.CodecSimulation = CodecSimulationMode.AppleAac256;
+        vm.CodecDeltaOnly = true;
+        Assert.True(vm.IsCodecActive);
+        vm.CodecSimulation = CodecSimulationMode.Off;
+        Assert.False(vm.CodecDeltaOnly);
+        vm.StopPlaybackCommand.Execute(null);
+    }
+
+    [AvaloniaFact]
+    public void Audio_devices_are_listed_and_one_is_picked()
+    {
+        using var vm = NewVm();
+        vm.RefreshAudioDevicesCommand.Execute(null);
+        Assert.NotEmpty(vm.AudioDevices);
+        Assert.Equal(vm.Loc.Format("Status.AudioDevicesRefreshed", vm.AudioDevices.Count), vm.StatusMessage);
+
+        vm.SelectedAudioDevice = null;
+        vm.SelectedAudioDevice = vm.AudioDevices[^1];
+        Assert.Equal(vm.Loc.Format("Status.AudioDeviceChanged", vm.AudioDevices[^1].Name), vm.StatusMessage);
+    }
+
+    [AvaloniaFact]
+    public async Task Live_meters_and_vectorscope_read_the_playing_file()
+    {
+        using var vm = await LoadedVmAsync();
+        vm.ListenOriginalCommand.Execute(null);
+        await WaitUntilAsync(() => vm.Metrology.VectorscopePointCount > 0);
+
+        Assert.InRange(vm.Metrology.LivePeakLeftDb, -6.5, -5.5);
+        Assert.InRange(vm.Metrology.LiveCorrelation, 0.99, 1.0);
+        Assert.Contains(vm.Metrology.VectorscopeSamples!, v => Math.Abs(v) > 0.3f);
+        vm.StopPlaybackCommand.Execute(null);
+    }
+
+    [AvaloniaFact]
     public async Task Eq_edit_updates_the_curve_and_reruns_the_preview()
     {
         using var vm = await LoadedVmAsync(amplitude: 0.1);
@@ -92,6 +199,39 @@ public class MainWindowViewModelTests
         Assert.NotEqual(mastered, Rack(vm));
         vm.SwitchSnapshotSlotCommand.Execute("0");
         Assert.Equal(mastered, Rack(vm));
+    }
+
+    [AvaloniaFact]
+    public async Task Applying_the_ai_genre_selects_it_and_masters_the_rack()
+    {
+        using var vm = await LoadedVmAsync();
+        var manual = Rack(vm);
+
+        await vm.ApplyAiDetectedGenreCommand.ExecuteAsync(null);
+
+        Assert.Equal(vm.Ai.LastAiAnalysis!.DetectedGenreId, vm.SelectedGenre.Id);
+        Assert.NotEqual(manual, Rack(vm));
+    }
+
+    [AvaloniaFact]
+    public async Task Mix_doctor_lists_the_issues_and_its_fixes_survive_undo_and_redo()
+    {
+        using var vm = NewVm();
+        var wav = TestEnvironment.WriteSineWav(Path.Combine(TestEnvironment.NewFolder(), "boomy.wav"), freqHz: 250, amplitude: 1.6);
+        Assert.True(await vm.LoadAudioFileAsync(wav), vm.StatusMessage);
+        Assert.True(vm.Ai.HasFixableIssues);
+        Assert.Contains(vm.Ai.LastAiAnalysis!.Issues, i => i.Code == "MudBuildup");
+        Assert.Equal(vm.Ai.LastAiAnalysis.Issues.Count, vm.Ai.AiDiagnosticIssues.Count);
+
+        await vm.ApplyMixDoctorFixesCommand.ExecuteAsync(null);
+        var mud = vm.EqBands[1];
+        Assert.True(vm.InputTrimDb <= -2);
+        Assert.Equal((true, -18, -3), (mud.DynamicEnabled, mud.DynamicThresholdDb, mud.DynamicRangeDb));
+
+        vm.UndoRackCommand.Execute(null);
+        Assert.False(mud.DynamicEnabled);
+        vm.RedoRackCommand.Execute(null);
+        Assert.Equal((true, -18, -3), (mud.DynamicEnabled, mud.DynamicThresholdDb, mud.DynamicRangeDb));
     }
 
     [AvaloniaFact]
@@ -148,6 +288,64 @@ public class MainWindowViewModelTests
         {
             vm.SetLanguageByCode(start);
         }
+    }
+
+    [AvaloniaFact]
+    public void Whats_new_notes_follow_the_language()
+    {
+        using var vm = NewVm();
+        var start = vm.SelectedLanguage.Code;
+        try
+        {
+            vm.SetLanguageByCode("en");
+            vm.WhatsNew.OpenCommand.Execute(null);
+            Assert.True(vm.WhatsNew.IsOpen);
+            var english = vm.WhatsNew.Releases[0].Highlights[0];
+
+            vm.SetLanguageByCode("es");
+            Assert.Equal(ReleaseNotesCatalog.GetForLanguage("es")[0].Highlights[0], vm.WhatsNew.Releases[0].Highlights[0]);
+            Assert.NotEqual(english, vm.WhatsNew.Releases[0].Highlights[0]);
+        }
+        finally
+        {
+            vm.SetLanguageByCode(start);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Split_view_badge_follows_the_listen_buttons()
+    {
+        using var vm = await LoadedVmAsync();
+        vm.ShowSplitCompareViewCommand.Execute(null);
+        Assert.True(vm.IsSplitCompareMode);
+        Assert.False(vm.IsConsoleMode);
+
+        vm.ListenOriginalCommand.Execute(null);
+        Assert.Equal(vm.Loc["Split.ListenActiveOriginal"], vm.ActiveListenBadge);
+        vm.ListenMasterCommand.Execute(null);
+        Assert.Equal(vm.Loc["Split.ListenActiveMaster"], vm.ActiveListenBadge);
+        vm.StopPlaybackCommand.Execute(null);
+
+        vm.ShowConsoleViewCommand.Execute(null);
+        Assert.True(vm.IsConsoleMode);
+    }
+
+    [AvaloniaFact]
+    public void Telemetry_and_low_gpu_toggles_are_saved_and_read_at_the_next_start()
+    {
+        using (var vm = NewVm())
+        {
+            vm.IsTelemetryEnabled = true;
+            Assert.False(new UserPreferencesStore().Load().TelemetryOptOut);
+            vm.IsTelemetryEnabled = false;
+            vm.IsLowGpuMode = true;
+        }
+
+        using var next = NewVm();
+        Assert.True(new UserPreferencesStore().Load().TelemetryOptOut);
+        Assert.False(next.IsTelemetryEnabled);
+        Assert.True(next.IsLowGpuMode);
+        next.IsLowGpuMode = false;
     }
 
     [AvaloniaFact]

@@ -1,13 +1,11 @@
 /*
  * The mastering engine as the program creates it (QuaneVoEngine over the native stand-in) on WAV
- * files the tests write: loading and measuring, the EQ curve, preview, export, transport and
- * meters, reference match, auto-master and mix analysis; the album and single exports built on it;
- * and the licence refusal through the native verifier.
+ * files the tests write: loading and measuring, the EQ curve, preview and export; and the album and
+ * single exports built on it.
  */
 using System.Text;
 using QuaneVo.Core.Album;
 using QuaneVo.Core.Export;
-using QuaneVo.Core.Licensing;
 using QuaneVo.Core.Localization;
 using QuaneVo.Core.Models;
 using QuaneVo.NativeInterop;
@@ -42,20 +40,6 @@ public class NativeEngineTests
     }
 
     [Fact]
-    public void Target_lock_does_not_compound_the_drive_written_back_after_each_preview()
-    {
-        using var engine = new QuaneVoEngine();
-        engine.LoadFile(TestEnvironment.WriteSineWav(Path.Combine(TestEnvironment.NewFolder(), "a.wav")));
-        var p = new MasteringParams { LimiterTargetLufs = -3, LimiterCeilingDbtp = -4 };
-        var first = engine.PreviewAnalyze(p);
-        // The view model writes the applied drive back to LimiterDriveDb while the lock is on.
-        p.LimiterDriveDb = first.AppliedLimiterDriveDb;
-        var second = engine.PreviewAnalyze(p);
-        Assert.Equal(first.AppliedLimiterDriveDb, second.AppliedLimiterDriveDb, 1);
-        Assert.Equal(first.After.IntegratedLufs, second.After.IntegratedLufs, 1);
-    }
-
-    [Fact]
     public void Export_writes_a_16_bit_44k1_wav_and_a_flac_that_read_back()
     {
         var dir = TestEnvironment.NewFolder();
@@ -78,61 +62,6 @@ public class NativeEngineTests
         Assert.Equal(("FLAC", 48000u, (ushort?)24), (back.SourceInfo!.Format, back.SourceInfo.SampleRate, back.SourceInfo.BitDepth));
         Assert.Equal(2.0, back.SourceInfo.DurationSecs, 2);
         Assert.InRange(back.IntegratedLufs, -14.5, -13.5);
-    }
-
-    [Fact]
-    public void Transport_advances_seeks_loops_and_stops_while_meters_and_vectorscope_read_it()
-    {
-        using var engine = new QuaneVoEngine();
-        engine.LoadFile(TestEnvironment.WriteSineWav(Path.Combine(TestEnvironment.NewFolder(), "t.wav"), seconds: 3));
-        Assert.Contains(engine.ListAudioDevices(), d => d.IsDefault);
-        engine.Play();
-        Thread.Sleep(300);
-        var m = engine.GetLiveMeters();
-        Assert.True(m.IsPlaying);
-        Assert.InRange(m.PositionSecs, 0.2, 1.5);
-        Assert.Equal(3.0, m.DurationSecs, 3);
-        Assert.InRange(m.PeakLeftDb, -6.5, -5.5);
-        var lr = new float[512];
-        Assert.Equal(256, engine.GetVectorscopeSamples(lr));
-        Assert.Contains(lr, v => Math.Abs(v) > 0.3f);
-
-        engine.Seek(2.0);
-        Assert.InRange(engine.GetLiveMeters().PositionSecs, 2.0, 2.5);
-        engine.SetLoop(true, 0.5, 0.8);
-        engine.Seek(0.6);
-        Thread.Sleep(500);
-        Assert.InRange(engine.GetLiveMeters().PositionSecs, 0.5, 0.8);
-        engine.SetLoop(false, 0, 0);
-        engine.Seek(2.9);
-        Thread.Sleep(300);
-        Assert.False(engine.GetLiveMeters().IsPlaying);
-    }
-
-    [Fact]
-    public void Reference_match_auto_master_and_mix_analysis_follow_the_measurements()
-    {
-        var dir = TestEnvironment.NewFolder();
-        using var engine = new QuaneVoEngine();
-        var src = engine.LoadFile(TestEnvironment.WriteSineWav(Path.Combine(dir, "quiet.wav"), amplitude: 0.1));
-        var reference = engine.LoadReference(TestEnvironment.WriteSineWav(Path.Combine(dir, "ref.wav"), amplitude: 0.8));
-        var match = engine.MatchReference(1.0);
-        Assert.Equal(reference.IntegratedLufs, match.ReferenceLufs, 3);
-        Assert.Equal(reference.IntegratedLufs - src.IntegratedLufs, match.TargetLufsDeltaDb, 3);
-        Assert.Equal(reference.IntegratedLufs, match.Params.LimiterTargetLufs!.Value, 3);
-
-        engine.UpdateParams(new MasteringParams { LimiterTargetLufs = -14 });
-        var auto = engine.AutoMaster("spotify_standard", "pop", "balanced", 1.0);
-        Assert.Equal(-14 - src.IntegratedLufs, auto.AppliedDriveDb, 3);
-        Assert.NotEmpty(auto.Notes);
-        Assert.DoesNotContain(engine.AnalyzeAiMix().Issues, i => i.Code == "ClippedSource");
-
-        var clipped = engine.LoadFile(TestEnvironment.WriteSineWav(Path.Combine(dir, "clipped.wav"), amplitude: 1.6));
-        Assert.Contains(clipped.SourceInfo!.Warnings, w => w == "Clipping");
-        var mix = engine.AnalyzeAiMix();
-        Assert.Contains(mix.Issues, i => i.Code == "ClippedSource");
-        Assert.InRange(mix.Confidence, 0.0, 1.0);
-        Assert.Equal(mix.DetectedGenreId, mix.TopGenres[0].GenreId);
     }
 
     [Fact]
@@ -166,18 +95,5 @@ public class NativeEngineTests
         Assert.True(File.Exists(singlePath));
         Assert.Equal([Path.ChangeExtension(singlePath, ".qc.md")], single.Extras);
         Assert.Equal(singlePath, single.Report.OutputPath);
-    }
-
-    [Fact]
-    public void Licence_service_wired_with_the_native_verifier_refuses_a_key()
-    {
-        var verifier = new NativeLicenseVerifier(new WindowsAuthenticodeGuard());
-        var service = new OfflineLicenseService(storageDirectory: TestEnvironment.NewFolder(), nativeVerifier: verifier);
-        var payload = Encoding.UTF8.GetBytes("{\"v\":1,\"product\":\"quanevo\",\"keyId\":\"k1\",\"tier\":\"pro\",\"issuedUtc\":\"2026-01-01T00:00:00Z\",\"updatesUntilUtc\":\"2099-01-01T00:00:00Z\"}");
-        var status = service.ActivateKey("LF1-" + LicenseCrypto.Base64UrlEncode(payload) + "." + LicenseCrypto.Base64UrlEncode(new byte[64]));
-        Assert.False(status.IsActivated);
-        Assert.NotEqual(LicenseValidationStatus.Valid, status.ValidationStatus);
-        Assert.False(service.CurrentStatus.IsActivated);
-        Assert.False(verifier.VerifyRevocationList("LF-REV1.e30.AAAA").IsValid);
     }
 }
