@@ -93,9 +93,10 @@ public class MainWindowViewModelTests
         vm.SeekRatio(0.7);
         Assert.Equal(0.7, vm.PositionRatio);
         vm.SetLoopRange(0.2, 0.4);
-        vm.SeekRatio(0.3);
-        await Task.Delay(900);
-        await WaitUntilAsync(() => vm.PositionRatio is >= 0.2 and <= 0.41);
+        vm.SeekRatio(0.38);
+        // Only a jump back to the loop's start brings the position below where it was sought to.
+        await WaitUntilAsync(() => vm.PositionRatio < 0.38);
+        Assert.InRange(vm.PositionRatio, 0.2, 0.4);
         Assert.True(vm.IsPlaying);
 
         vm.LoopChorusCommand.Execute(null);
@@ -205,6 +206,7 @@ public class MainWindowViewModelTests
     public async Task Applying_the_ai_genre_selects_it_and_masters_the_rack()
     {
         using var vm = await LoadedVmAsync();
+        vm.SelectedGenre = vm.Genres.First(g => g.Id != vm.Ai.LastAiAnalysis!.DetectedGenreId);
         var manual = Rack(vm);
 
         await vm.ApplyAiDetectedGenreCommand.ExecuteAsync(null);
