@@ -140,8 +140,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void ListenOriginal()
     {
-        // Turns on bypass and starts playback only when stopped; TogglePlayPause syncs the listen
-        // mode to the engine just before Play.
+        // Turning bypass on runs OnIsBypassedChanged, which switches reference listening off and
+        // syncs the listen mode to the engine, also while playing; playback starts only when stopped.
         if (_engine is null || !HasAudio || IsBusy) return;
         IsBypassed = true;
         if (!IsPlaying) TogglePlayPause();
