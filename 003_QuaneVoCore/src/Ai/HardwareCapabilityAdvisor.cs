@@ -9,28 +9,28 @@ namespace QuaneVo.Core.Ai;
 
 /// <summary>
 /// Turns the detected hardware into a machine profile: <c>StemEngineMode</c> availability,
-/// suggested chunk sizes, and which <c>StemModelPack</c> is appropriate.
+/// time estimates per three-minute track, and which <c>StemModelPack</c> is appropriate.
 /// </summary>
 public static class HardwareCapabilityAdvisor
 {
     public static MachineHardwareProfile DetectCurrentMachine()
     {
-        int rawLogical = Math.Max(1, Environment.ProcessorCount);
+        int logicalCores = Math.Max(1, Environment.ProcessorCount);
         bool avx2 = Avx2.IsSupported;
         bool armNeon =
                 AdvSimd.IsSupported;
 
-        long gci = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
-        double ramGb = Math.Round(Math.Max(1.0, gci / (1024.0 * 1024.0 * 1024.0)), 1);
-        var (gpuDesc, vramGb, gpuHints) = ProbeGpuBestEffort(ramGb);
+        long availableMemoryBytes = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
+        double ramGb = Math.Round(Math.Max(1.0, availableMemoryBytes / (1024.0 * 1024.0 * 1024.0)), 1);
+        var (gpuDesc, vramGb, gpuAcceleration) = ProbeGpuBestEffort(ramGb);
         return Evaluate(new MachineHardwareSnapshot(
-                rawLogical,
+                logicalCores,
                 avx2,
                 armNeon,
                 ramGb,
                 gpuDesc,
                 vramGb,
-                gpuHints));
+                gpuAcceleration));
     }
 
     public static MachineHardwareProfile Evaluate(MachineHardwareSnapshot hw)
@@ -40,7 +40,7 @@ public static class HardwareCapabilityAdvisor
         bool vectorCapable =
                 hw.HasAvx2 || hw.HasArmNeon;
 
-        bool analyticRealtimeFloor =
+        bool neuralFastCapable =
                 hw.TotalRamGb >= 7.5 && (
                                        hw.LogicalCores >= 4 || hw.HasGpuAcceleration);
 
@@ -51,24 +51,24 @@ public static class HardwareCapabilityAdvisor
 
                          && hw.TotalRamGb >= 15.5));
 
-        int chunkSeconds;
-        int hopSeconds;
+        int fastSecsPer3Min;
+        int hdSecsPer3Min;
         if (hw.HasGpuAcceleration && hw.EstimatedGpuVramGb >= 3.8)
         {
-            chunkSeconds = hw.EstimatedGpuVramGb >= 7.5 ? 2 : 4;
-            hopSeconds = hw.EstimatedGpuVramGb >= 7.5 ? 5 : 9;
+            fastSecsPer3Min = hw.EstimatedGpuVramGb >= 7.5 ? 2 : 4;
+            hdSecsPer3Min = hw.EstimatedGpuVramGb >= 7.5 ? 5 : 9;
         }
         else if (vectorCapable)
         {
             double scale = Math.Clamp(16.0 / Math.Max(2, hw.LogicalCores), 0.75, 4.5);
-            chunkSeconds = (int)Math.Round(10 * scale);
-            hopSeconds = (int)Math.Round(42 * scale);
+            fastSecsPer3Min = (int)Math.Round(10 * scale);
+            hdSecsPer3Min = (int)Math.Round(42 * scale);
         }
         else
         {
 
-            chunkSeconds = 55;
-            hopSeconds = 180;
+            fastSecsPer3Min = 55;
+            hdSecsPer3Min = 180;
         }
 
         StemEngineMode tier;
@@ -79,7 +79,7 @@ public static class HardwareCapabilityAdvisor
             tier = StemEngineMode.NeuralStudioHd;
             packId = "melband_roformer_studio_hd";
         }
-        else if (analyticRealtimeFloor && vectorCapable)
+        else if (neuralFastCapable && vectorCapable)
         {
             tier = StemEngineMode.NeuralFast;
             packId = hw.EstimatedGpuVramGb >= 2.0 ? "htdemucs_v4_4s_fp16" : "scnet_fast_4s_fp16";
@@ -94,13 +94,13 @@ public static class HardwareCapabilityAdvisor
                 hw,
                 tier,
                 packId,
-                SupportsNeuralFast: analyticRealtimeFloor,
+                SupportsNeuralFast: neuralFastCapable,
                 SupportsNeuralStudioHd: studioHdCapable,
-                EstimatedFastSecsPer3Min: chunkSeconds,
-                EstimatedHdSecsPer3Min: hopSeconds);
+                EstimatedFastSecsPer3Min: fastSecsPer3Min,
+                EstimatedHdSecsPer3Min: hdSecsPer3Min);
     }
 
-    private static (string Description, double VramGb, bool Discrete) ProbeGpuBestEffort(double totalRamGb)
+    private static (string Description, double VramGb, bool HasAcceleration) ProbeGpuBestEffort(double totalRamGb)
     {
         if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
@@ -167,14 +167,14 @@ public static class HardwareCapabilityAdvisor
                     }
 
                     double gb = 0;
-                    object? qw = child.GetValue("HardwareInformation.qwMemorySize");
-                    if (qw is long l1 && l1 > 0)
+                    object? qwMemorySize = child.GetValue("HardwareInformation.qwMemorySize");
+                    if (qwMemorySize is long qwMemoryBytes && qwMemoryBytes > 0)
                     {
-                        gb = l1 / (1024.0 * 1024 * 1024);
+                        gb = qwMemoryBytes / (1024.0 * 1024 * 1024);
                     }
-                    else if (qw is byte[] b1 && b1.Length >= 8)
+                    else if (qwMemorySize is byte[] qwMemoryRaw && qwMemoryRaw.Length >= 8)
                     {
-                        ulong v = BitConverter.ToUInt64(b1, 0);
+                        ulong v = BitConverter.ToUInt64(qwMemoryRaw, 0);
                         if (v > 0)
                         {
                             gb = v / (1024.0 * 1024 * 1024);
@@ -182,14 +182,14 @@ public static class HardwareCapabilityAdvisor
                     }
                     else
                     {
-                        object? mem = child.GetValue("HardwareInformation.MemorySize");
-                        if (mem is int i4 && i4 != 0)
+                        object? memorySize = child.GetValue("HardwareInformation.MemorySize");
+                        if (memorySize is int memoryBytes && memoryBytes != 0)
                         {
-                            gb = (uint)i4 / (1024.0 * 1024 * 1024);
+                            gb = (uint)memoryBytes / (1024.0 * 1024 * 1024);
                         }
-                        else if (mem is byte[] m1 && m1.Length >= 4)
+                        else if (memorySize is byte[] memoryRaw && memoryRaw.Length >= 4)
                         {
-                            uint v = BitConverter.ToUInt32(m1, 0);
+                            uint v = BitConverter.ToUInt32(memoryRaw, 0);
                             if (v > 0)
                             {
                                 gb = v / (1024.0 * 1024 * 1024);
@@ -216,8 +216,8 @@ public static class HardwareCapabilityAdvisor
                 }
             }
 
-            bool hints = string.IsNullOrEmpty(bestDesc) == false && (bestDiscrete || bestGb >= 1.5);
-            return (bestDesc, bestGb, hints);
+            bool hasAcceleration = string.IsNullOrEmpty(bestDesc) == false && (bestDiscrete || bestGb >= 1.5);
+            return (bestDesc, bestGb, hasAcceleration);
         }
         catch
         {

@@ -17,7 +17,7 @@ public sealed record MachineHardwareProfile(
     public string GetShortHardwareSummary(string lang)
     {
         // AVX2 is reported ahead of NEON; Scalar is reported only when neither flag is set.
-        string hw = Hardware.HasAvx2 ? "AVX2" : (Hardware.HasArmNeon ? "NEON" : "Scalar");
+        string simd = Hardware.HasAvx2 ? "AVX2" : (Hardware.HasArmNeon ? "NEON" : "Scalar");
         // lang is compared exactly here, so "FR" gets the English text, whereas
         // GetRecommendationReason lowercases it first. VRAM is appended only from 0.5 GB, and the
         // 0.# format prints 7.95 as 8.
@@ -25,7 +25,7 @@ public sealed record MachineHardwareProfile(
             ? (lang == "fr" ? "Sans GPU dedie" : lang == "es" ? "Sin GPU dedicada" : "No dedicated GPU")
             : (Hardware.EstimatedGpuVramGb >= 0.5 ? $"{Hardware.GpuName} ({Hardware.EstimatedGpuVramGb:0.#} GB)" : Hardware.GpuName);
 
-        return $"{Hardware.LogicalCores}T {hw} | {Hardware.TotalRamGb:0.#} GB RAM | {gpu}";
+        return $"{Hardware.LogicalCores}T {simd} | {Hardware.TotalRamGb:0.#} GB RAM | {gpu}";
     }
 
     public string GetRecommendationReason(string lang)

@@ -138,8 +138,7 @@ public static class QcEvaluator
                 loc.GetString("Qc.Apple.FailDetail"));
         }
 
-        var isAppleMaster = bitDepth == BitDepth.Pcm16;
-        if (isAppleMaster)
+        if (bitDepth == BitDepth.Pcm16)
         {
             return new QcCheckItem(
                 "Apple Music",

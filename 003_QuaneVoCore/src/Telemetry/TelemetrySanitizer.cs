@@ -179,7 +179,7 @@ public static partial class TelemetrySanitizer
         result = WindowsPathRx().Replace(result, "<path>");
         result = WindowsSimplePathRx().Replace(result, "<path>");
         result = UncPathRx().Replace(result, "<path>");
-        result = UnixHomeRx().Replace(result, "<path>");
+        result = UnixPathRx().Replace(result, "<path>");
         // Bare file names are handled after paths, so a name inside a path already became "<path>"
         // and is not matched twice.
         result = MediaOrBinaryFileRx().Replace(result, "<file>");
@@ -336,7 +336,7 @@ public static partial class TelemetrySanitizer
     private static partial Regex UncPathRx();
 
     [GeneratedRegex("/(?:Users|home|var|tmp|mnt|opt|root|etc|Volumes)/[^\\s\"'<>|,;)\\]]+", RegexOptions.None, 150)]
-    private static partial Regex UnixHomeRx();
+    private static partial Regex UnixPathRx();
 
     /// <summary>
     /// Omits exe, dll, json and log, so bare names such as "app.dll" stay readable; only full paths
