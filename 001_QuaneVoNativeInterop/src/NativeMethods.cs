@@ -40,7 +40,7 @@ internal static partial class NativeMethods
     [LibraryImport(LibraryName)]
     internal static partial void lf_free_string(System.IntPtr ptr);
 
-    // ---- Chargement reference / match pop (V30.8) ----------------------------
+    // ---- Chargement reference / match pop ----------------------------
 
     [LibraryImport(LibraryName)]
     internal static partial void lf_clear_reference(System.IntPtr handle);
@@ -174,7 +174,7 @@ internal static partial class NativeMethods
         uint sampleRate,
         uint numPoints);
 
-    // ---- License Ed25519 (V30) ---------------------------------------------
+    // ---- License Ed25519 ---------------------------------------------
 
     [LibraryImport(LibraryName, StringMarshalling = StringMarshalling.Utf8)]
     internal static unsafe partial System.IntPtr lf_verify_license_v1(

@@ -98,10 +98,10 @@ public sealed class QuaneVoEngine : IMasteringEngine
         // Blank ids fall back to defaults, so the native call always gets non-empty genre and
         // character strings; e.g. AutoMaster("p", "", null, 0.5) sends "auto_neutral" and
         // "balanced".
-        var g = string.IsNullOrWhiteSpace(genreId) ? "auto_neutral" : genreId;
-        var ch = string.IsNullOrWhiteSpace(characterId) ? "balanced" : characterId;
+        var genre = string.IsNullOrWhiteSpace(genreId) ? "auto_neutral" : genreId;
+        var character = string.IsNullOrWhiteSpace(characterId) ? "balanced" : characterId;
         return WithHandle(h => ParseFfiResult<AutoMasterSuggestion>(
-            NativeMethods.lf_auto_master_v2(h, presetId, g, ch, intensity)));
+            NativeMethods.lf_auto_master_v2(h, presetId, genre, character, intensity)));
     }
 
     /// <inheritdoc />
@@ -186,8 +186,7 @@ public sealed class QuaneVoEngine : IMasteringEngine
 
             // The native side fills a plain struct; a return value of 0 means no meters were
             // written.
-            var res = NativeMethods.lf_get_live_meters(_handle.DangerousGetHandle(), out var nm);
-            if (res == 0)
+            if (NativeMethods.lf_get_live_meters(_handle.DangerousGetHandle(), out var nm) == 0)
             {
                 return default;
             }
