@@ -50,12 +50,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
       return;
 
     // Copied before Task.Run so the background lambda reads a fixed value rather than the field.
-    var path = _loadedFilePath!;
+    var path = _loadedFilePath;
     var rack = BuildParams();
     await Task.Run(() =>
     {
       // LoadFile runs before UpdateParams so the rack is applied to the newly loaded file.
-      _engine!.LoadFile(path);
+      _engine.LoadFile(path);
       _engine.UpdateParams(rack);
     });
     SyncListenModeToEngine();
@@ -78,7 +78,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                        : string.Equals(ext, ".wav", StringComparison.OrdinalIgnoreCase)  ? ExportFormat.Wav
                        : ExportFormat;
 
-    // LIC-004: WAV single export counts against the daily trial quota.
+    // WAV single export counts against the daily trial quota.
     if (!TryCheckSingleMasterExport(requestedFormat, out var isTrialWavExport, out var trialRemainingBefore))
       return;
 
@@ -318,7 +318,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     // LimiterTargetLufs is null unless the LUFS lock is on, and ApplyParamsToProperties reverses
     // this by deriving the lock from HasValue.
-    var p = new MasteringParams
+    return new MasteringParams
     {
       InputTrimDb = InputTrimDb,
       DcOffsetRemoval = DcOffsetRemoval,
@@ -375,7 +375,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
       MonitorMode = MonitorMode,
       Metadata = metadata.IsEmpty ? null : metadata
     };
-    return p;
   }
 
   /// <summary>
@@ -513,7 +512,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
   public ExportReport? LastExportReport => _lastExportReport;
 
   /// <summary>
-  /// BIND (Plan F.3) — two-way binding for the telemetry checkbox. Reads
+  /// Two-way binding for the telemetry checkbox. Reads
   /// TelemetryService.IsOptedOut and writes through SetOptOut.
   /// </summary>
   public bool IsTelemetryEnabled

@@ -610,7 +610,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
         // The slot arrives as command text and is parsed with the invariant culture. Anything that
         // is not an integer from 0 to 3 is ignored.
-        if (!int.TryParse(slotArg, NumberStyles.Integer, CultureInfo.InvariantCulture, out int slot) || slot is < 0 or >= 4)
+        if (!int.TryParse(slotArg, NumberStyles.Integer, CultureInfo.InvariantCulture, out int slot) || slot is < 0 or >= RackHistoryService.SlotCount)
         {
             return;
         }

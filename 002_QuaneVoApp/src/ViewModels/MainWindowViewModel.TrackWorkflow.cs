@@ -22,7 +22,6 @@ using QuaneVo.Core.Presets;
 using QuaneVo.Core.Licensing;
 using QuaneVo.Core.Projects;
 using QuaneVo.Core.Telemetry;
-using MasteringParams = QuaneVo.Core.Models.MasteringParams;
 
 namespace QuaneVo.App.ViewModels;
 
@@ -257,12 +256,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             
             // Respect filter modes (GainDb is 0 for High/Low-Pass formats)
             var type = band.FilterType;
-            bool isDynamic = type == EqFilterType.LowPass || 
+            bool isPassFilter = type == EqFilterType.LowPass || 
                              type == EqFilterType.HighPass;
             
             // Filter types with no gain keep their GainDb; other types clamp to ±12 dB, e.g. 15
             // becomes 12.
-            if (!isDynamic)
+            if (!isPassFilter)
             {
                 band.GainDb = Math.Clamp(gainDb, -12, 12);
             }

@@ -113,7 +113,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         // Raised by hand because the generated setter notifies only CodecSimulation, not names
         // derived from it.
-        OnPropertyChanged("IsCodecActive");
+        OnPropertyChanged(nameof(IsCodecActive));
         // Turning the codec off also clears delta-only mode. Suppression wraps the nested
         // assignment so that its own OnCodecDeltaOnlyChanged call runs under suppression.
         if (value == CodecSimulationMode.Off && CodecDeltaOnly)

@@ -16,7 +16,7 @@ namespace QuaneVo.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 {
-    // ── Doc 14 M4: platform preset selection ─────────────────────────
+    // ── Platform preset selection ─────────────────────────
     [ObservableProperty]
     private PlatformPreset _selectedPreset = null!;
 
