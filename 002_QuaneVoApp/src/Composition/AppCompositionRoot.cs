@@ -51,7 +51,7 @@ public static class AppCompositionRoot
 
         var licenseService = new OfflineLicenseService(
             nativeVerifier: verifier);
-        // 360B — augmenter le registre embarqué par les fingerprints connues-révoquées en cache (SMRSA-1 signé, sync opportuniste antérieure)
+        // Augmenter le registre embarqué par les fingerprints connues-révoquées en cache (SMRSA-1 signé, sync opportuniste antérieure)
         var revSync = new RevocationSyncService(nativeVerifier: verifier);
         var cachedRev = revSync.LoadCached();
         // Applied before any status read below, so a fingerprint revoked in an earlier sync
@@ -66,7 +66,7 @@ public static class AppCompositionRoot
         var gateMode = enforceOnStartup || enforceFromArgs
             ? LicenseGateMode.Enforced : LicenseGateMode.EvaluationOpen;
 
-        // 360B - essai local hors-ligne sur cette machine (chemin 0 a 60s avant que le serveur gere l'essai)
+        // Essai local hors-ligne sur cette machine (chemin 0 a 60s avant que le serveur gere l'essai)
         var trialState = new OfflineTrialStateService();
         var external = new OsExternalLinkOpener();
 
@@ -105,9 +105,9 @@ public static class AppCompositionRoot
                 persistOptOut: optOut =>
                 {
                     // Persist whatever the user just switched
-                    var created = prefsRepo.Load();
-                    created.TelemetryOptOut = optOut;
-                    prefsRepo.Save(created);
+                    var storedPrefs = prefsRepo.Load();
+                    storedPrefs.TelemetryOptOut = optOut;
+                    prefsRepo.Save(storedPrefs);
                 });
         var featureGate = new LicenseFeatureGate(
             licenseService, gateMode, integrity,

@@ -208,10 +208,10 @@ namespace QuaneVo.App.Controls
 
             // When checked, the inner border takes the lamp colour at alpha 170 of 255, so it
             // follows LedColorHex.
-            var innerBorderBrush = IsChecked ? Color.FromArgb(170, ledColor.R, ledColor.G, ledColor.B) : Color.Parse("#2B3850");
+            var innerBorderColor = IsChecked ? Color.FromArgb(170, ledColor.R, ledColor.G, ledColor.B) : Color.Parse("#2B3850");
             context.DrawRectangle(
                 gradient,
-                new Pen(new SolidColorBrush(innerBorderBrush, 1.0), 1.0),
+                new Pen(new SolidColorBrush(innerBorderColor, 1.0), 1.0),
                 innerRect,
                 4.0, 4.0);
 

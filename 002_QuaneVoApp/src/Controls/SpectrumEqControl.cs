@@ -405,13 +405,13 @@ public sealed class SpectrumEqControl : Control
         }
 
         // Right-side spectrum dB references.
-        var spanDbBrush = new SolidColorBrush(Color.Parse("#475569"));
+        var specDbBrush = new SolidColorBrush(Color.Parse("#475569"));
         // These labels use the spectrum scale, which covers 0 to -78 dB over the same height as
         // the ±15 dB EQ scale; -24 dB, for example, lands 24/78 ≈ 0.31 of the way down.
         foreach (var specDb in new double[]{ 0, -24, -48, -72 })
         {
             var y = PadT + SpectrumDbToNorm(specDb) * plotH;
-            var ft = new FormattedText($"{specDb:0}", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, 9, spanDbBrush);
+            var ft = new FormattedText($"{specDb:0}", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, 9, specDbBrush);
             context.DrawText(ft, new Point(PadL + plotW + 5, y - ft.Height * 0.5));
         }
 

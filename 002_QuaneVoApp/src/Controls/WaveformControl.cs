@@ -188,7 +188,7 @@ public sealed class WaveformControl : Control
         context.DrawLine(gridPen, new Point(0, bounds.Height * 0.25), new Point(bounds.Width, bounds.Height * 0.25));
         context.DrawLine(gridPen, new Point(0, bounds.Height * 0.75), new Point(bounds.Width, bounds.Height * 0.75));
 
-        // Chorus highlight band (360A)
+        // Chorus highlight band
         if (ChorusEndRatio > ChorusStartRatio + 0.005)
         {
             var cx = Math.Clamp(ChorusStartRatio, 0, 1) * bounds.Width;
@@ -208,14 +208,14 @@ public sealed class WaveformControl : Control
                     new Rect(cx, 1, cex - cx, 2.5));
                 if (cex - cx >= 44 && !string.IsNullOrWhiteSpace(ChorusLabel))
                 {
-                    var chl = new FormattedText(
+                    var chorusText = new FormattedText(
                         ChorusLabel,
                         CultureInfo.CurrentCulture,
                         FlowDirection.LeftToRight,
                         new Typeface("Inter, Segoe UI, sans-serif", FontStyle.Normal, FontWeight.Bold, FontStretch.Normal),
                         8.5,
                         new SolidColorBrush(Color.Parse("#DDD6FE"), 1.0));
-                    context.DrawText(chl, new Point(cx + 4, 4));
+                    context.DrawText(chorusText, new Point(cx + 4, 4));
                 }
             }
         }
@@ -295,8 +295,8 @@ public sealed class WaveformControl : Control
         }
 
         // Playhead
-        var x2 = (double.IsFinite(PositionRatio) ? Math.Clamp(PositionRatio, 0, 1) : 0) * bounds.Width;
+        var playheadX = (double.IsFinite(PositionRatio) ? Math.Clamp(PositionRatio, 0, 1) : 0) * bounds.Width;
         var playheadPen = new Pen(new SolidColorBrush(Color.Parse("#F8FAFC"), 1.0), 2.0);
-        context.DrawLine(playheadPen, new Point(x2, 0), new Point(x2, bounds.Height));
+        context.DrawLine(playheadPen, new Point(playheadX, 0), new Point(playheadX, bounds.Height));
     }
 }

@@ -122,8 +122,8 @@ public sealed class DspEnumDisplayConverter : IValueConverter, IMultiValueConver
             StemEngineMode.NeuralStudioHd => lang == "fr" ? "IA Studio HD (RoFormer MIT)" : (lang == "es" ? "IA Studio HD (RoFormer MIT)" : "Studio HD AI (RoFormer MIT)"),
 
             // Numeric multipliers
-            uint uintPreset => $"{uintPreset}x",
-            int intPreset => $"{intPreset}x",
+            uint uintFactor => $"{uintFactor}x",
+            int intFactor => $"{intFactor}x",
 
             // Fallback
             _ => value?.ToString() ?? string.Empty

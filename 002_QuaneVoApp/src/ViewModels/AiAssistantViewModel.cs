@@ -115,14 +115,12 @@ public sealed partial class AiAssistantViewModel : ObservableObject
         // previous language.
         if (!string.IsNullOrWhiteSpace(_lastGenreId))
         {
-            var genrePreset = GenreProfiles.GetById(_lastGenreId, _localization.CurrentLanguage);
-            _lastGenreName = genrePreset.Name;
+            _lastGenreName = GenreProfiles.GetById(_lastGenreId, _localization.CurrentLanguage).Name;
         }
 
         if (!string.IsNullOrWhiteSpace(_lastPlatformId))
         {
-            var platformPreset = PlatformPresets.GetById(_lastPlatformId, _localization.CurrentLanguage);
-            _lastPlatformName = platformPreset.Name;
+            _lastPlatformName = PlatformPresets.GetById(_lastPlatformId, _localization.CurrentLanguage).Name;
         }
 
         // Each rebuild reads _beforeReport when it runs. SetBeforeReport rebuilds only the

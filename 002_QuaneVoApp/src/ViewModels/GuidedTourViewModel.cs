@@ -103,8 +103,7 @@ public sealed partial class GuidedTourViewModel : ObservableObject
         var catalog = GuidedTourCatalog.GetCatalog(lang);
         // A null id selects "quickstart" and an unknown id selects the first catalog entry, so the
         // catalog must hold at least one tour.
-        var tour = GuidedTourCatalog.GetById(tourId ?? "quickstart", lang) ?? catalog[0];
-        _activeTour = tour;
+        _activeTour = GuidedTourCatalog.GetById(tourId ?? "quickstart", lang) ?? catalog[0];
         _stepIndex = 0;
         // Starting any tour counts as having seen the welcome tour, so ShouldShowWelcomeTour turns
         // false.
@@ -209,8 +208,8 @@ public sealed partial class GuidedTourViewModel : ObservableObject
         if (item is not null) item.IsCompleted = true;
         // NextStep calls this before Close clears _activeTour, so the tour title is still
         // available here.
-        var done = _activeTour?.Title ?? tourId;
-        var msg = QuaneVo.App.Localization.LocalizationProxy.Current?.Format("Status.TourFinished", done) ?? "Guide terminé : " + done;
+        var tourTitle = _activeTour?.Title ?? tourId;
+        var msg = QuaneVo.App.Localization.LocalizationProxy.Current?.Format("Status.TourFinished", tourTitle) ?? "Guide terminé : " + tourTitle;
         _setStatus(msg);
     }
 }
