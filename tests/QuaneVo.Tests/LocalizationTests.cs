@@ -21,7 +21,7 @@ public class LocalizationTests
         var root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(thisFile)!, "..", ".."));
         var code = new Regex(@"(?:GetString|Format|\[|\bTf?\()\s*\(?\s*""([A-Z][A-Za-z0-9]*\.[A-Za-z0-9.]+)""|=>\s*""(ProGate\.\w+)""");
         var xaml = new Regex(@"Loc\[([A-Z][A-Za-z0-9]*\.[A-Za-z0-9.]+)\]");
-        foreach (var dir in new[] { "002_QuaneVoApp/src", "QuaneVo.Core/src" })
+        foreach (var dir in new[] { "QuaneVo.App/src", "QuaneVo.Core/src" })
         foreach (var file in Directory.EnumerateFiles(Path.Combine(root, dir), "*.*", SearchOption.AllDirectories))
         {
             var regex = file.EndsWith(".cs") ? code : file.EndsWith(".axaml") ? xaml : null;
